@@ -1,0 +1,37 @@
+internal static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        // Required by the self-updater: the new instance cannot start until
+        // the predecessor has released the mutex.
+        const string mutexName = @"Local\LORDARIO.RigRoom.SingleInstance.v1";
+        using var singleInstance = new Mutex(initiallyOwned: true, mutexName, out bool firstInstance);
+        if (!firstInstance)
+        {
+            if (Lordario.Updates.UpdateSession.IsBlockingProcess(
+                "RigRoom",
+                Environment.GetCommandLineArgs()))
+            {
+                Lordario.Updates.UpdateSession.WriteFailure(
+                    "RigRoom",
+                    GetUpdateResultPath(args),
+                    Lordario.Updates.UpdateSession.AssemblyBuild(
+                        typeof(Rig).Assembly),
+                    new RigException(Locale.Get("AppRunning")));
+            }
+            return;
+        }
+
+        ApplicationConfiguration.Initialize();
+        Application.Run(new Injector(args));
+    }
+
+    static string? GetUpdateResultPath(string[] args)
+    {
+        int index = Array.IndexOf(args, "--update-result");
+        return index >= 0 && index + 1 < args.Length
+            ? args[index + 1]
+            : null;
+    }
+}

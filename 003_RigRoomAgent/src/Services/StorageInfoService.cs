@@ -1,0 +1,55 @@
+using System.Management;
+
+namespace RigRoom.Agent.Services;
+
+public sealed class StorageInfoService
+{
+    private readonly object _gate = new();
+    private IReadOnlyDictionary<string, StorageDescriptor> _cache = new Dictionary<string, StorageDescriptor>();
+    private DateTimeOffset _cachedAt = DateTimeOffset.MinValue;
+
+    public IReadOnlyDictionary<string, StorageDescriptor> Read()
+    {
+        lock (_gate)
+        {
+            if (DateTimeOffset.UtcNow - _cachedAt < TimeSpan.FromMinutes(10)) return _cache;
+            var values = new Dictionary<string, StorageDescriptor>(StringComparer.OrdinalIgnoreCase);
+            if (!OperatingSystem.IsWindows()) return values;
+            try
+            {
+                using var disks = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk WHERE DriveType=3");
+                foreach (ManagementObject disk in disks.Get())
+                {
+                    using (disk)
+                    {
+                        var driveId = disk["DeviceID"]?.ToString();
+                        if (string.IsNullOrWhiteSpace(driveId)) continue;
+                        foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))
+                        using (partition)
+                        foreach (ManagementObject physical in partition.GetRelated("Win32_DiskDrive"))
+                        using (physical)
+                        {
+                            var model = physical["Model"]?.ToString()?.Trim() ?? "Storage";
+                            var type = DetectMediaType(model, physical["MediaType"]?.ToString());
+                            values[driveId] = new StorageDescriptor(model, type);
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (ManagementException) { }
+            _cache = values;
+            _cachedAt = DateTimeOffset.UtcNow;
+            return _cache;
+        }
+    }
+
+    private static string DetectMediaType(string model, string? media)
+    {
+        var text = $"{model} {media}";
+        if (text.Contains("NVME", StringComparison.OrdinalIgnoreCase)) return "NVMe SSD";
+        if (text.Contains("SSD", StringComparison.OrdinalIgnoreCase) || text.Contains("SOLID STATE", StringComparison.OrdinalIgnoreCase)) return "SSD";
+        if (text.Contains("FIXED HARD DISK", StringComparison.OrdinalIgnoreCase) || text.Contains("HDD", StringComparison.OrdinalIgnoreCase)) return "HDD";
+        return "Storage";
+    }
+}
