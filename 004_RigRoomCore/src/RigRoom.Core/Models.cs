@@ -32,3 +32,17 @@ public sealed record TelemetrySnapshot(
     string? FileTransferDirectory = null,
     string? ProgramVersion = null,
     string? ProgramBuild = null);
+
+public sealed record CommandResult(
+    bool Accepted,
+    string Message,
+    string? Payload = null,
+    string? ContentType = null,
+    string? FileName = null,
+    string? CommandId = null,
+    string? Status = null,
+    DateTimeOffset? ReceivedAt = null,
+    DateTimeOffset? CompletedAt = null,
+    string? ErrorCode = null,
+    string? Code = null,
+    string? Stage = null);

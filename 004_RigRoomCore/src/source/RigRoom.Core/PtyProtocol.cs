@@ -44,3 +44,8 @@ public sealed record FileTransferResult(
     string Message,
     string? SavedPath = null,
     int? MaxChunkBytes = null);
+
+public sealed record RemoteKeyboardEvent(
+    string Type,
+    string? Text = null,
+    string? Key = null);
