@@ -11,6 +11,19 @@ public sealed class PowerScheduleService(
     public PowerScheduleService(PowerScheduleStateStore state) : this(state, RunWindowsShutdown) { }
 
     private readonly object _gate = new();
+    public CommandResult Schedule(bool restart, int seconds)
+    {
+        lock (_gate)
+        {
+            var action = restart ? "restart" : "shutdown";
+            var delay = seconds == 0 ? 2 : seconds;
+            var message = restart ? $"{delay}초 후 PC를 다시 시작합니다." : $"{delay}초 후 PC를 종료합니다.";
+            var result = Run(BuildArguments(restart, seconds), message);
+            if (result.Accepted) state.Set(action, DateTimeOffset.UtcNow.AddSeconds(delay));
+            return result;
+        }
+    }
+
     public CommandResult Cancel()
     {
         lock (_gate)

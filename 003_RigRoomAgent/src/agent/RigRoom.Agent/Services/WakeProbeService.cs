@@ -146,5 +146,6 @@ public sealed class WakeProbeService : IHostedService, IDisposable
         _stopping?.Cancel();
         foreach (var listener in _listeners) listener.Dispose();
         _stopping?.Dispose();
+        _stopping = null;
     }
 }
