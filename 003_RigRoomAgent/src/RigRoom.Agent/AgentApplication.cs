@@ -116,6 +116,28 @@ public static class AgentApplication
                 settings.PhoneConnectionsEnabled));
         });
 
+        app.MapGet("/api/v1/settings", (HttpContext context, AgentFeatureSettings settings) =>
+            IsLoopback(context) ? Results.Ok(ReadSettings(settings)) : Results.NotFound());
+        app.MapPost("/api/v1/settings", (HttpContext context, AgentSettings request, AgentFeatureSettings settings) =>
+        {
+            if (!IsLoopback(context)) return Results.NotFound();
+            try
+            {
+                if (request.RemotePowerEnabled is { } remotePower) settings.SetRemotePower(remotePower);
+                if (request.PhoneConnectionsEnabled is { } phoneConnections) settings.SetPhoneConnections(phoneConnections);
+                if (request.StartsWithWindows is { } startsWithWindows) settings.SetStartsWithWindows(startsWithWindows);
+                if (request.FileTransferDirectory is { } directory) settings.SetFileTransferDirectory(directory);
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or IOException or UnauthorizedAccessException)
+            {
+                var message = exception is ArgumentException { ParamName: { } name }
+                    ? exception.Message.Replace($" (Parameter '{name}')", string.Empty)
+                    : exception.Message;
+                return Results.BadRequest(new { error = message });
+            }
+            return Results.Ok(ReadSettings(settings));
+        });
+
         app.MapPost("/api/v1/pair", async (PairRequest request, AgentIdentityStore identity, AgentFeatureSettings settings, PairingCodeService pairing, LocalAddressService addresses, RouterWakeDiscovery routerDiscovery, CancellationToken cancellationToken) =>
         {
             if (!settings.PhoneConnectionsEnabled)
@@ -123,26 +145,7 @@ public static class AgentApplication
                 return Results.Json(new { error = "Phone connections are turned off on this PC." }, statusCode: StatusCodes.Status503ServiceUnavailable);
             }
             if (!pairing.Consume(request.Code)) return Results.Json(new { error = "Pairing code is invalid or expired." }, statusCode: StatusCodes.Status401Unauthorized);
-            var client = await identity.AddClientAsync(request.ClientName, cancellationToken);
-            var network = addresses.GetPreferredNetwork();
-            var router = routerDiscovery.Current;
-            var mac = network?.Network.GetPhysicalAddress().GetAddressBytes();
-            return Results.Ok(new PairingBundle(
-                identity.DeviceId,
-                options.DeviceName,
-                client.AccessToken,
-                client.EncryptionKey,
-                addresses.GetPreferredUrl(options.Port),
-                options.RelayUrl,
-                mac is { Length: > 0 } ? string.Join(":", mac.Select(value => value.ToString("X2"))) : null,
-                network?.BroadcastAddress?.ToString(),
-                9,
-                network?.Address.ToString(),
-                network?.GatewayAddress?.ToString(),
-                router.Model,
-                router.PublicWakeAddress,
-                router.SupportsNativeWake,
-                addresses.GetWakeMacAddresses()));
+            return Results.Ok(await CloudPairingWorker.CreateBundleAsync(options, identity, addresses, routerDiscovery, request.ClientName, cancellationToken));
         }).RequireRateLimiting("pairing");
 
         app.MapGet("/api/v1/telemetry", (HttpRequest request, AgentIdentityStore identity, AgentFeatureSettings settings, TelemetryWorker telemetry) =>
@@ -181,6 +184,9 @@ public static class AgentApplication
 
         return app;
     }
+
+    private static AgentSettings ReadSettings(AgentFeatureSettings settings) =>
+        new(settings.RemotePowerEnabled, settings.PhoneConnectionsEnabled, settings.StartsWithWindows, settings.FileTransferDirectory);
 
     private static bool TryAuthenticate(HttpRequest request, AgentIdentityStore identity)
     {

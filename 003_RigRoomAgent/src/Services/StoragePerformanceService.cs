@@ -16,6 +16,7 @@ public sealed class StoragePerformanceService
         {
             if (DateTimeOffset.UtcNow - _updatedAt < TimeSpan.FromSeconds(2)) return _cache;
             var values = new Dictionary<string, StorageRate>(StringComparer.OrdinalIgnoreCase);
+            if (!OperatingSystem.IsWindows()) return values;
             try
             {
                 using var searcher = new ManagementObjectSearcher("SELECT Name,DiskReadBytesPersec,DiskWriteBytesPersec FROM Win32_PerfFormattedData_PerfDisk_LogicalDisk");

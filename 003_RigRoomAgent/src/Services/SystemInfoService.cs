@@ -12,6 +12,7 @@ public sealed class SystemInfoService
 
     private static CpuSystemInfo ReadCpu()
     {
+        if (!OperatingSystem.IsWindows()) return new CpuSystemInfo("Processor", Environment.ProcessorCount, Environment.ProcessorCount, 0, 0);
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name,NumberOfCores,NumberOfLogicalProcessors,MaxClockSpeed,CurrentClockSpeed FROM Win32_Processor");
@@ -30,6 +31,7 @@ public sealed class SystemInfoService
 
     private static MemorySystemInfo ReadMemory()
     {
+        if (!OperatingSystem.IsWindows()) return new MemorySystemInfo(0, 0);
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT ConfiguredClockSpeed,Speed FROM Win32_PhysicalMemory");

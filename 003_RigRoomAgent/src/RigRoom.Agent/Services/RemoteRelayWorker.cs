@@ -135,7 +135,7 @@ public sealed class RemoteRelayWorker : BackgroundService
                     else if (incoming.Envelope is { } envelope
                              && string.Equals(envelope.Type, "command", StringComparison.OrdinalIgnoreCase))
                     {
-                        var request = PayloadCrypto.Decrypt<RemoteCommand>(envelope, client.EncryptionKey);
+                        var request = PayloadCrypto.Decrypt<CommandRequest>(envelope, client.EncryptionKey);
                         var receivedAt = DateTimeOffset.UtcNow;
                         var commandId = NormalizeCommandId(request.RequestId);
                         await SendAsync(socket, PayloadCrypto.Encrypt("commandReceipt", new CommandResult(

@@ -580,6 +580,7 @@ public sealed class SystemTelemetryCollector
 
     private static bool IsElevated()
     {
+        if (!OperatingSystem.IsWindows()) return false;
         using var identity = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }

@@ -1,0 +1,3 @@
+namespace RigRoom.Agent.Services;
+
+public sealed record StorageDescriptor(string Model, string MediaType);
