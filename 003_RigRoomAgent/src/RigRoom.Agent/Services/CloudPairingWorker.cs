@@ -99,7 +99,7 @@ public sealed class CloudPairingWorker : BackgroundService
                         ? 0
                         : Math.Min(consecutiveFailures + 1, 4);
                 }
-                catch (Exception exception) when (exception is WebSocketException or HttpRequestException or JsonException or OperationCanceledException)
+                catch (Exception exception) when (exception is WebSocketException or HttpRequestException or JsonException or IOException or UriFormatException or OperationCanceledException)
                 {
                     if (stoppingToken.IsCancellationRequested) break;
                     consecutiveFailures = Math.Min(consecutiveFailures + 1, 4);
