@@ -3,6 +3,14 @@ internal static class Program
     [STAThread]
     static void Main(string[] args)
     {
+        // Background modes run beside a running RigRoom, so they are handed over before the single-instance check.
+        if (StarterAgent.TryHandle(args) ||
+            FirewallAccess.TryHandlePhonePowerCommand(args) ||
+            ApplicationUpdater.TryApplyFromCommandLine(args))
+        {
+            return;
+        }
+
         // Required by the self-updater: the new instance cannot start until
         // the predecessor has released the mutex.
         const string mutexName = @"Local\LORDARIO.RigRoom.SingleInstance.v1";
@@ -17,8 +25,8 @@ internal static class Program
                     "RigRoom",
                     GetUpdateResultPath(args),
                     Lordario.Updates.UpdateSession.AssemblyBuild(
-                        typeof(Rig).Assembly),
-                    new RigException(Locale.Get("AppRunning")));
+                        typeof(Program).Assembly),
+                    new InvalidOperationException(DesktopLocalization.Text("RigRoom이 이미 실행 중입니다.", "RigRoom is already running.", "RigRoom 已在运行。", "RigRoom はすでに実行中です。")));
             }
             return;
         }

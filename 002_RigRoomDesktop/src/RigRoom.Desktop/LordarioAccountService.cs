@@ -52,7 +52,7 @@ internal static class LordarioAccountService
             throw new InvalidOperationException(AccountError(startJson.RootElement, DesktopLocalization.Text("로그인을 시작하지 못했습니다.", "Could not start sign-in.", "无法开始登录。", "ログインを開始できませんでした。")));
         var root = startJson.RootElement;
         var code = root.GetProperty("code").GetString()!; var secret = root.GetProperty("secret").GetString()!;
-        Process.Start(new ProcessStartInfo(root.GetProperty("verificationUriComplete").GetString()!) { UseShellExecute = true });
+        OpenBrowser(root.GetProperty("verificationUriComplete").GetString()!);
         status?.Invoke(DesktopLocalization.Text("브라우저에서 로그인을 완료해 주세요.", "Complete sign-in in your browser.", "请在浏览器中完成登录。", "ブラウザーでログインを完了してください。"));
         for (var attempt = 0; attempt < 120; attempt++)
         {
@@ -92,8 +92,12 @@ internal static class LordarioAccountService
 
     public static void OpenPremiumPage()
     {
-        Process.Start(new ProcessStartInfo(PremiumPageUrl) { UseShellExecute = true });
+        OpenBrowser(PremiumPageUrl);
     }
+
+    // Mono off Windows finds xdg-open for a shell-opened address but never runs it: start xdg-open itself there.
+    private static void OpenBrowser(string url) =>
+        Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false })?.Dispose();
 
     private static LordarioAccount ReadAccount(JsonElement value)
     {

@@ -235,7 +235,7 @@ internal static class StarterAgent
                 continue;
             }
 
-            var request = PayloadCrypto.Decrypt<RemoteCommand>(envelope, client.EncryptionKey);
+            var request = PayloadCrypto.Decrypt<CommandRequest>(envelope, client.EncryptionKey);
             var receivedAt = DateTimeOffset.UtcNow;
             var commandId = NormalizeCommandId(request.RequestId);
             await SendAsync(socket, PayloadCrypto.Encrypt("commandReceipt", new CommandResult(
@@ -254,7 +254,7 @@ internal static class StarterAgent
         }
     }
 
-    private static CommandResult Execute(RemoteCommand request, string target, string stateDirectory)
+    private static CommandResult Execute(CommandRequest request, string target, string stateDirectory)
     {
         if (!string.Equals(request.Command, "starter-status", StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(request.Command, "start-rigroom", StringComparison.OrdinalIgnoreCase))
@@ -341,8 +341,8 @@ internal static class StarterAgent
 
             using var document = JsonDocument.Parse(File.ReadAllText(path));
             return new(
-                ReadBoolean(document.RootElement, nameof(AppSettings.RemotePowerEnabled), true),
-                ReadBoolean(document.RootElement, nameof(AppSettings.PhoneConnectionsEnabled), true));
+                ReadBoolean(document.RootElement, nameof(AgentFeatureSettings.RemotePowerEnabled), true),
+                ReadBoolean(document.RootElement, nameof(AgentFeatureSettings.PhoneConnectionsEnabled), true));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -400,7 +400,7 @@ internal static class StarterAgent
     {
         try
         {
-            using var mutex = Mutex.OpenExisting(@"Local\RigRoom.Desktop.Singleton");
+            using var mutex = Mutex.OpenExisting(@"Local\LORDARIO.RigRoom.SingleInstance.v1");
             return true;
         }
         catch (WaitHandleCannotBeOpenedException)
@@ -411,7 +411,7 @@ internal static class StarterAgent
 
     private static Uri BuildDeviceUri(string deviceId, PairedClient client)
     {
-        var baseUri = new Uri("https://relay.example", UriKind.Absolute);
+        var baseUri = new Uri(Environment.GetEnvironmentVariable("RIGROOM_RELAY_URL") ?? Agent.AgentOptions.ProductionRelayUrl, UriKind.Absolute);
         var builder = new UriBuilder(baseUri)
         {
             Scheme = baseUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",

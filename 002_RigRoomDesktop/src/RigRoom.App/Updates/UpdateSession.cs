@@ -173,7 +173,7 @@ internal static partial class UpdateSession
                     System.Globalization.CultureInfo.InvariantCulture));
             return true;
         }
-        catch (Exception error) when (error is IOException or
+        catch (Exception error) when (error is IOException or InvalidDataException or
             UnauthorizedAccessException or JsonException or ArgumentException)
         {
             return false;
@@ -382,7 +382,7 @@ internal static partial class UpdateSession
         {
             using var parent = System.Diagnostics.Process.GetProcessById(parentId);
             if (!parent.HasExited &&
-                !string.Equals(parent.MainModule?.FileName, target,
+                !string.Equals(ExecutablePath(parent), target,
                     StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException(
                     "The update requester is not the installed application.");
@@ -474,7 +474,7 @@ internal static partial class UpdateSession
                 try
                 {
                     if (!process.HasExited &&
-                        string.Equals(process.MainModule?.FileName, target,
+                        string.Equals(ExecutablePath(process), target,
                             StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
@@ -494,7 +494,7 @@ internal static partial class UpdateSession
             using var process = System.Diagnostics.Process.GetProcessById(parentId);
             return !process.HasExited &&
                 string.Equals(
-                    process.MainModule?.FileName,
+                    ExecutablePath(process),
                     target,
                     StringComparison.OrdinalIgnoreCase);
         }
@@ -504,6 +504,25 @@ internal static partial class UpdateSession
             // The process exists but cannot be inspected: do not relaunch a
             // possible second copy over it.
             return true;
+        }
+    }
+
+    // Under Mono the main module is the runtime; the program is the .exe image it mapped.
+    internal static string? ExecutablePath(System.Diagnostics.Process process)
+    {
+        string maps = $"/proc/{process.Id}/maps";
+        try
+        {
+            return (File.Exists(maps)
+                ? File.ReadLines(maps)
+                    .Select(line => line.IndexOf('/') is var start and >= 0 ? line.Substring(start) : "")
+                    .FirstOrDefault(file => file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                : null) ?? process.MainModule?.FileName;
+        }
+        catch (UnauthorizedAccessException error)
+        {
+            // A process that may not be inspected, as Windows answers for an elevated one.
+            throw new System.ComponentModel.Win32Exception(5, error.Message);
         }
     }
 

@@ -277,3 +277,5 @@ internal static class RequiredUpdateDialog
         }
     }
 }
+
+internal sealed record RequiredUpdateDownloadResult(string? Installer, Exception? Error);

@@ -78,7 +78,8 @@ internal static class ApplicationUpdater
             try
             {
                 using var old = Process.GetProcessById(parentId);
-                if (!old.WaitForExit(30_000))
+                // Mono's WaitForExit(timeout) returns false at once for a process that is not its child; the Exited event is watched.
+                if (!old.WaitForExitAsync().Wait(30_000))
                     throw new TimeoutException(T("이전 RigRoom이 종료되지 않았습니다.", "The previous RigRoom process did not close.", "旧版 RigRoom 未能关闭。", "以前の RigRoom が終了しませんでした。"));
             }
             catch (ArgumentException)
@@ -227,7 +228,7 @@ internal static class ApplicationUpdater
             LordarioAccountService.ApplyAuthorization(request);
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, checkTimeout.Token);
             response.EnsureSuccessStatusCode();
-            await using var manifestStream = await response.Content.ReadAsStreamAsync();
+            using var manifestStream = await response.Content.ReadAsStreamAsync();
             using var manifest = await JsonDocument.ParseAsync(manifestStream);
             var release = ParseOnlineRelease(manifest.RootElement);
             if (release is null) return new OnlineUpdateAttempt(OnlineUpdateState.Current);
@@ -337,8 +338,8 @@ internal static class ApplicationUpdater
             var expectedLength = response.Content.Headers.ContentLength;
             if (expectedLength is { } length && length != release.Size)
                 throw new IOException("The downloaded update size does not match the release manifest.");
-            await using (var input = await response.Content.ReadAsStreamAsync())
-            await using (var output = new FileStream(incoming, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1_048_576, true))
+            using (var input = await response.Content.ReadAsStreamAsync())
+            using (var output = new FileStream(incoming, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1_048_576, true))
             {
                 var buffer = new byte[1_048_576];
                 long received = 0;
@@ -375,7 +376,7 @@ internal static class ApplicationUpdater
 
     private static async Task VerifyAndPromoteAsync(string incoming, string target, string expectedSha256)
     {
-        await using (var verify = File.OpenRead(incoming))
+        using (var verify = File.OpenRead(incoming))
         {
             var actualHash = Convert.ToHexString(await SHA256.HashDataAsync(verify)).ToLowerInvariant();
             if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(actualHash), Convert.FromHexString(expectedSha256)))
@@ -450,6 +451,52 @@ internal static class ApplicationUpdater
     }
 
     private static string FormatBytes(long bytes) => $"{bytes / 1024d / 1024d:0.0} MB";
+
+    /// <summary>Runs the chosen or current RigRoom executable with --apply-update, then closes this instance.</summary>
+    private static bool StartApply(string sourcePath, string target, bool currentExecutable, IWin32Window owner, bool? startup = null)
+    {
+        try
+        {
+            var source = Path.GetFullPath(sourcePath);
+            if (!currentExecutable)
+                EnsureNewerRigRoom(source, CurrentBuild);
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = source,
+                WorkingDirectory = Path.GetDirectoryName(source)!,
+                UseShellExecute = true
+            };
+            startInfo.ArgumentList.Add(ApplySwitch);
+            startInfo.ArgumentList.Add(target);
+            startInfo.ArgumentList.Add(Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (startup is { } startupEnabled)
+            {
+                startInfo.ArgumentList.Add("--startup");
+                startInfo.ArgumentList.Add(startupEnabled ? "true" : "false");
+            }
+            using (Process.Start(startInfo) ?? throw new IOException(T("업데이트를 시작하지 못했습니다.", "The update could not be started.", "无法启动更新。", "更新を開始できませんでした。")))
+            {
+            }
+            Application.Exit();
+            return true;
+        }
+        catch (Exception error) when (error is InvalidOperationException or IOException or ArgumentException or System.ComponentModel.Win32Exception)
+        {
+            TryWriteLog(error);
+            MessageBox.Show(owner, error.Message, T("RigRoom 업데이트", "RigRoom update", "RigRoom 更新", "RigRoom の更新"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
+        }
+    }
+
+    /// <summary>Refuses a chosen update file that is not RigRoom or not newer than this build.</summary>
+    internal static void EnsureNewerRigRoom(string path, long currentBuild)
+    {
+        var info = FileVersionInfo.GetVersionInfo(path);
+        if (!string.Equals(info.ProductName, "RigRoom", StringComparison.Ordinal))
+            throw new InvalidOperationException(T("선택한 파일은 RigRoom 업데이트가 아닙니다.", "The selected file is not a RigRoom update.", "所选文件不是 RigRoom 更新。", "選択したファイルは RigRoom の更新ではありません。"));
+        if (ParseBuild(info.ProductVersion) <= currentBuild)
+            throw new InvalidOperationException(T("선택한 RigRoom은 현재 빌드보다 새 버전이 아닙니다.", "The selected RigRoom is not newer than the current build.", "所选 RigRoom 并不比当前版本更新。", "選択した RigRoom は現在のビルドより新しくありません。"));
+    }
 
     private static bool StartSetupInstaller(string candidatePath, IWin32Window owner)
     {
