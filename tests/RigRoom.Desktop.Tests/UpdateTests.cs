@@ -146,9 +146,17 @@ public sealed class UpdateTests
     }
 }
 
-/// <summary>Closes the message boxes an action shows (the test display is Xvfb) and returns their texts.</summary>
+/// <summary>Closes the message boxes an action shows and returns their texts; without a display it starts its own Xvfb.</summary>
 internal static class Dialogs
 {
+    static Dialogs()
+    {
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+        // -terminate: the server ends when this test process, its only client, disconnects.
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -terminate -nolisten tcp -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+    }
+
     public static List<string> Capture(Action action)
     {
         var texts = new List<string>();
