@@ -106,10 +106,17 @@ public sealed class AgentHttpTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client.GetAsync("/api/v1/telemetry")).StatusCode);
         var bundle = await host.PairAsync();
 
-        using var busy = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        // A sample taken right after another spans too few clock ticks to show load: read until one spans a busy second.
+        using var busy = new CancellationTokenSource(TimeSpan.FromSeconds(6));
         var spinner = Task.Run(() => { while (!busy.IsCancellationRequested) { } });
-        await Task.Delay(1500);
-        var telemetry = await GetAsync<TelemetrySnapshot>(host, "/api/v1/telemetry", bundle.AccessToken);
+        TelemetrySnapshot telemetry;
+        do
+        {
+            await Task.Delay(1100);
+            telemetry = await GetAsync<TelemetrySnapshot>(host, "/api/v1/telemetry", bundle.AccessToken);
+        }
+        while (telemetry.Cpu.UsagePercent < 0.1 && !busy.IsCancellationRequested);
+        busy.Cancel();
         await spinner;
 
         Assert.InRange(telemetry.Cpu.UsagePercent, 0.1, 100);
