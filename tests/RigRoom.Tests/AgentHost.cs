@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -14,9 +15,12 @@ public sealed class AgentHost : IAsyncDisposable
 {
     private static readonly SemaphoreSlim EnvironmentGate = new(1, 1);
 
-    private AgentHost(WebApplication app, int port, string stateDirectory)
+    private readonly Process? _process;
+
+    private AgentHost(WebApplication app, int port, string stateDirectory, Process? process = null)
     {
         App = app;
+        _process = process;
         Port = port;
         StateDirectory = stateDirectory;
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -31,8 +35,10 @@ public sealed class AgentHost : IAsyncDisposable
 
     // environment: extra RIGROOM_* values (null removes one). prepare: runs on the state folder before the build.
     // configure: runs on the built application before it starts (e.g. a test middleware).
+    // ownProcess: runs `dotnet RigRoom.Agent.dll` with the values in its process environment (read by native libraries
+    // too, e.g. DISPLAY by System.Drawing), so this process's environment never changes; App is then null.
     public static async Task<AgentHost> StartAsync(IReadOnlyDictionary<string, string?>? environment = null,
-        Action<string>? prepare = null, Action<WebApplication>? configure = null)
+        Action<string>? prepare = null, Action<WebApplication>? configure = null, bool ownProcess = false)
     {
         var state = Path.Combine(Path.GetTempPath(), "rigroom-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(state);
@@ -51,6 +57,7 @@ public sealed class AgentHost : IAsyncDisposable
         };
         foreach (var (key, value) in environment ?? new Dictionary<string, string?>()) values[key] = value;
 
+        if (ownProcess) return await StartProcessAsync(values, port, state);
         WebApplication app;
         await EnvironmentGate.WaitAsync();
         var previous = values.Keys.ToDictionary(key => key, Environment.GetEnvironmentVariable);
@@ -68,6 +75,30 @@ public sealed class AgentHost : IAsyncDisposable
         configure?.Invoke(app);
         await app.StartAsync();
         return new AgentHost(app, port, state);
+    }
+
+    private static async Task<AgentHost> StartProcessAsync(Dictionary<string, string?> values, int port, string state)
+    {
+        var start = new ProcessStartInfo("dotnet", [typeof(AgentApplication).Assembly.Location, "--Logging:LogLevel:Default=Warning"]);
+        foreach (var (key, value) in values)
+            if (value is null) start.Environment.Remove(key);
+            else start.Environment[key] = value;
+        var host = new AgentHost(null!, port, state, Process.Start(start));
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try
+            {
+                (await host.Client.GetAsync("/health")).EnsureSuccessStatusCode();
+                return host;
+            }
+            catch (HttpRequestException) when (DateTime.UtcNow < deadline && !host._process!.HasExited) { await Task.Delay(200); }
+            catch
+            {
+                await host.DisposeAsync();
+                throw;
+            }
+        }
     }
 
     // Pairs a phone with the current code, as the app does over the LAN.
@@ -89,6 +120,14 @@ public sealed class AgentHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Client.Dispose();
+        if (_process is { } process)
+        {
+            process.Kill();
+            await process.WaitForExitAsync();
+            process.Dispose();
+            Directory.Delete(StateDirectory, recursive: true);
+            return;
+        }
         try
         {
             await App.StopAsync();

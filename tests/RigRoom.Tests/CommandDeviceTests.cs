@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.InteropServices;
 using RigRoom.Core;
 
 namespace RigRoom.Tests;
@@ -11,19 +10,20 @@ public sealed class CommandDeviceTests
     [XvfbFact]
     public async Task ScreenshotCapturesTheDisplayAsPng()
     {
-        var number = Random.Shared.Next(200, 900);
-        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 640x480x24 -nolisten tcp")
+        // -displayfd: Xvfb takes a free display and writes its number once it accepts clients; -noreset: it does not
+        // restart (refusing clients meanwhile) each time the last client leaves.
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 640x480x24 -nolisten tcp")
         {
-            UseShellExecute = false,
+            RedirectStandardOutput = true,
             RedirectStandardError = true
         })!;
-        var previousDisplay = Environment.GetEnvironmentVariable("DISPLAY");
+        xvfb.ErrorDataReceived += delegate { };
+        xvfb.BeginErrorReadLine();
         try
         {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists($"/tmp/.X11-unix/X{number}") && DateTime.UtcNow < deadline) await Task.Delay(100);
-            SetDisplay($":{number}");
-            await using var host = await AgentHost.StartAsync();
+            // An agent process of its own, as under xvfb-run: System.Drawing opens the display its native environment names.
+            await using var host = await AgentHost.StartAsync(
+                new Dictionary<string, string?> { ["DISPLAY"] = ":" + await xvfb.StandardOutput.ReadLineAsync() }, ownProcess: true);
             var phone = await host.PairAsync();
 
             var (status, result) = await CommandTestKit.SendAsync(host, phone, new CommandRequest("screenshot"));
@@ -42,8 +42,8 @@ public sealed class CommandDeviceTests
         }
         finally
         {
-            SetDisplay(previousDisplay);
             xvfb.Kill();
+            await xvfb.WaitForExitAsync();
         }
     }
 
@@ -97,20 +97,6 @@ public sealed class CommandDeviceTests
         (status, _) = await CommandTestKit.SendAsync(host, phone, new CommandRequest("windows-login", Argument: "secret"));
         Assert.Equal(HttpStatusCode.Forbidden, status);
     }
-
-    // libgdiplus opens the display named by the native environment, which Environment.SetEnvironmentVariable does not change.
-    private static void SetDisplay(string? display)
-    {
-        Environment.SetEnvironmentVariable("DISPLAY", display);
-        if (display is null) UnsetEnvironment("DISPLAY");
-        else SetEnvironment("DISPLAY", display, 1);
-    }
-
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetEnvironment(string name, string value, int overwrite);
-
-    [DllImport("libc", EntryPoint = "unsetenv")]
-    private static extern int UnsetEnvironment(string name);
 
     private sealed class XvfbFactAttribute : FactAttribute
     {

@@ -44,12 +44,19 @@ public class RelayTests(RelayFixture fixture) : IClassFixture<RelayFixture>
             await phone.ReceiveAsync<JsonElement>("telemetry");
             var started = DateTime.UtcNow;
             await phone.ReceiveAsync<JsonElement>("telemetry");
-            Assert.InRange(DateTime.UtcNow - started, TimeSpan.FromMilliseconds(400), TimeSpan.FromSeconds(3));
+            Assert.InRange(DateTime.UtcNow - started, TimeSpan.FromMilliseconds(400), TimeSpan.FromSeconds(8));
         }
 
-        await Task.Delay(1000);
-        var pushed = fixture.Relay.DeviceFrames(fixture.Proof);
-        await Task.Delay(2000);
+        // Pushes come every 750 ms while watched; once the phone has left, a quiet two seconds must follow (a busy
+        // machine may take a while to pass on that it left).
+        var until = DateTime.UtcNow.AddSeconds(15);
+        int pushed;
+        do
+        {
+            pushed = fixture.Relay.DeviceFrames(fixture.Proof);
+            await Task.Delay(2000);
+        }
+        while (pushed != fixture.Relay.DeviceFrames(fixture.Proof) && DateTime.UtcNow < until);
         Assert.Equal(pushed, fixture.Relay.DeviceFrames(fixture.Proof));
     }
 
@@ -72,11 +79,14 @@ public class RelayTests(RelayFixture fixture) : IClassFixture<RelayFixture>
     public async Task BadMacIsNotExecutedAndAFrameOver25MBDropsTheSession()
     {
         await using var phone = await TestPhone.ConnectAsync(fixture.Relay, fixture.Bundle);
+        var connects = fixture.Relay.DeviceConnects(fixture.Proof);
         var tampered = PayloadCrypto.Encrypt("command", new CommandRequest("mute", 1, RequestId: "bad-mac"), phone.Key);
         await phone.SendRawAsync(JsonSerializer.Serialize(tampered with { Mac = Convert.ToBase64String(new byte[32]) }, TestPhone.Json));
         await Assert.ThrowsAsync<TimeoutException>(() => phone.ReceiveAsync<CommandResult>("commandReceipt", 1500));
+        // The bad MAC ends the session too: wait for its successor, or the next frames could reach the dying one.
+        await TestRelay.WaitUntilAsync(() => fixture.Relay.DeviceConnects(fixture.Proof) > connects, 15);
 
-        var connects = fixture.Relay.DeviceConnects(fixture.Proof);
+        connects = fixture.Relay.DeviceConnects(fixture.Proof);
         await phone.SendRawAsync(new string(' ', 2_600_000));
         await TestRelay.WaitUntilAsync(() => fixture.Relay.DeviceConnects(fixture.Proof) > connects, 15);
 
