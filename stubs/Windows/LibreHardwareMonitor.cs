@@ -8,38 +8,22 @@ public enum HardwareType
     Motherboard,
     SuperIO,
     Cpu,
-    Memory,
     GpuNvidia,
     GpuAmd,
-    GpuIntel,
-    Storage,
-    Network,
-    Cooler,
-    EmbeddedController,
-    Psu,
-    Battery
+    GpuIntel
 }
 
 public enum SensorType
 {
     Voltage,
-    Current,
     Power,
     Clock,
     Temperature,
     Load,
-    Frequency,
     Fan,
-    Flow,
-    Control,
-    Level,
-    Factor,
     Data,
     SmallData,
-    Throughput,
-    TimeSpan,
-    Energy,
-    Noise
+    Throughput
 }
 
 public interface ISensor

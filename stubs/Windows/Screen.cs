@@ -19,7 +19,6 @@ public sealed class Screen
     public bool Primary { get; }
 
     public static Screen[] AllScreens => ReadScreens();
-    public static Screen? PrimaryScreen => ReadScreens().FirstOrDefault(screen => screen.Primary);
 
     private static Screen[] ReadScreens()
     {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Lordario.Updates;
-using RigRoom.Desktop;
 
 // DesktopLocalization and the process environment are shared by the whole test assembly.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

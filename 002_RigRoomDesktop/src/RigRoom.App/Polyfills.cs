@@ -1,6 +1,5 @@
 // What .NET Framework 4.8 lacks and the Polyfill package does not give, for the code written against newer .NET.
 using System.Diagnostics;
-using System.Net.WebSockets;
 
 namespace RigRoom.Desktop
 {

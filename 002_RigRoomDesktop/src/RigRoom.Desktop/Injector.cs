@@ -590,5 +590,5 @@ internal sealed class Injector : Form
         new() { Location = new Point(x, y), Size = new Size(width, 28) };
 
     /// <summary>The agent's feature settings as <c>/api/v1/settings</c> reports them.</summary>
-    private sealed record AgentSettingsView(bool RemotePowerEnabled, bool PhoneConnectionsEnabled, bool StartsWithWindows, string FileTransferDirectory);
+    private sealed record AgentSettingsView(bool RemotePowerEnabled, bool PhoneConnectionsEnabled, string FileTransferDirectory);
 }

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace Lordario.Updates;
 
 internal static partial class UpdateSession

@@ -2,7 +2,6 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Extensions.Hosting;
 using RigRoom.Core;
 
 namespace RigRoom.Agent.Services;
