@@ -180,7 +180,7 @@ public sealed class Relay
             device.Pending = reply;
             await device.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text);
             var answered = await Task.WhenAny(reply.Task, device.Closed.Task, Task.Delay(Timeout.Infinite, timeout.Token));
-            if (answered == reply.Task) return Results.Content(reply.Task.Result!, "application/json", Encoding.UTF8);
+            if (reply.Task.IsCompleted) return Results.Content(reply.Task.Result!, "application/json", Encoding.UTF8);
             return answered == device.Closed.Task
                 ? Results.Json(new { error = "device_disconnected" }, statusCode: 502)
                 : Results.Json(new { error = "timeout" }, statusCode: 504);
@@ -301,7 +301,7 @@ public sealed class Relay
             {
                 if (socket.State == WebSocketState.Open) await socket.SendAsync(frame, type, true, timeout.Token);
             }
-            catch (Exception error) when (error is WebSocketException or OperationCanceledException or ObjectDisposedException)
+            catch (Exception error) when (error is WebSocketException or IOException or OperationCanceledException or ObjectDisposedException)
             {
                 socket.Abort();
             }

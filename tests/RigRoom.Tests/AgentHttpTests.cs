@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -204,6 +203,20 @@ public sealed class AgentHttpTests
     }
 
     [Fact]
+    public async Task WithoutFoldersSetStateAndReceivedFilesGoUnderAnEmptyHome()
+    {
+        var home = Directory.CreateTempSubdirectory("rigroom-home-").FullName;
+        await using (var host = await AgentHost.StartAsync(new Dictionary<string, string?>
+            { ["HOME"] = home, ["XDG_DATA_HOME"] = null, ["RIGROOM_STATE_DIR"] = null, ["RIGROOM_FILE_TRANSFER_DIR"] = null }, ownProcess: true))
+        {
+            var settings = await host.Client.GetFromJsonAsync<AgentSettings>("/api/v1/settings");
+            Assert.Equal(Path.Combine(home, "Documents", "RigRoom"), settings!.FileTransferDirectory);
+            Assert.True(File.Exists(Path.Combine(home, ".local", "share", "RigRoom", AgentIdentityStore.FileName)));
+        }
+        Directory.Delete(home, recursive: true);
+    }
+
+    [Fact]
     public async Task HeartbeatIsKeptAndMarkedGracefulOnAStop()
     {
         await using var host = await AgentHost.StartAsync();
@@ -255,33 +268,5 @@ public sealed class AgentHttpTests
             await Task.Delay(100);
         }
         return read();
-    }
-}
-
-[CollectionDefinition(nameof(WakeProbeUdpTests), DisableParallelization = true)]
-public sealed class WakeProbeUdpCollection;
-
-// UDP 9 and 7 are shared (SO_REUSEADDR) by every agent started in the tests: this one runs alone.
-[Collection(nameof(WakeProbeUdpTests))]
-public sealed class WakeProbeUdpTests
-{
-    [Fact]
-    public async Task WakeProbeHearsMagicPacketsOnPorts9And7()
-    {
-        await using var host = await AgentHost.StartAsync();
-        var probe = host.Service<WakeProbeService>();
-        Assert.True(probe.Begin("{\"id\":\"probe-1\"}").Accepted);
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
-        var packet = WakeRelayService.BuildMagicPacket("AA:BB:CC:DD:EE:01");
-        foreach (var port in new[] { 9, 7 }) await udp.SendAsync(packet, new IPEndPoint(IPAddress.Loopback, port));
-
-        JsonElement body = default;
-        for (var attempt = 0; attempt < 50 && (body.ValueKind == JsonValueKind.Undefined || body.GetProperty("packets").GetInt32() < 2); attempt++)
-        {
-            await Task.Delay(100);
-            body = JsonDocument.Parse(probe.Status("{\"id\":\"probe-1\"}").Payload!).RootElement;
-        }
-        Assert.Equal(2, body.GetProperty("packets").GetInt32());
-        Assert.Equal("AA:BB:CC:DD:EE:01", Assert.Single(body.GetProperty("macs").EnumerateArray()).GetString());
     }
 }

@@ -21,14 +21,24 @@ public class CloudPairingTests
 
         var wrongCode = await PairAsync(relay, code, new PairRequest("ZZZZ2222", "Phone"), key);
         var wrongKey = await PairAsync(relay, code, new PairRequest(code, "Phone"), CloudPairingWorker.DeriveKey("ZZZZ2222"));
-        Assert.Equal(("pairingError", "pairingError"), (wrongCode.Type, wrongKey.Type));
+        var noCode = await PairAsync(relay, code, new PairRequest(null!, "Phone"), key);
+        Assert.Equal(("pairingError", "pairingError", "pairingError"), (wrongCode.Type, wrongKey.Type, noCode.Type));
+        (await agent.Client.GetAsync("/health")).EnsureSuccessStatusCode();
 
-        var typed = code[..4].ToLowerInvariant() + " " + code[4..];
-        var reply = await PairAsync(relay, code, new PairRequest(typed, "Cloud phone"), CloudPairingWorker.DeriveKey(typed));
-        var bundle = PayloadCrypto.Decrypt<PairingBundle>(reply, key);
-        Assert.Equal("pairingBundle", reply.Type);
-        Assert.True(agent.Service<AgentIdentityStore>().ValidateAccessToken(bundle.AccessToken));
-        Assert.DoesNotContain(relay.Seen, text => text.Contains(bundle.AccessToken) || text.Contains(bundle.EncryptionKey) || text.Contains(code));
+        // Every answer that arrives reaches the phone, and each new code is registered soon after a pairing.
+        PairingBundle bundle = null!;
+        for (var round = 0; round < 6; round++)
+        {
+            code = await CurrentCodeAsync(agent);
+            key = CloudPairingWorker.DeriveKey(code);
+            await TestRelay.WaitUntilAsync(() => relay.HasPairing(PayloadCrypto.Sha256Base64(code)), 3);
+            var typed = code[..4].ToLowerInvariant() + " " + code[4..];
+            var reply = await PairAsync(relay, code, new PairRequest(typed, "Cloud phone"), CloudPairingWorker.DeriveKey(typed));
+            Assert.Equal("pairingBundle", reply.Type);
+            bundle = PayloadCrypto.Decrypt<PairingBundle>(reply, key);
+            Assert.True(agent.Service<AgentIdentityStore>().ValidateAccessToken(bundle.AccessToken));
+            Assert.DoesNotContain(relay.Seen, text => text.Contains(bundle.AccessToken) || text.Contains(bundle.EncryptionKey) || text.Contains(code));
+        }
 
         var next = PayloadCrypto.Sha256Base64(await CurrentCodeAsync(agent));
         await TestRelay.WaitUntilAsync(() => relay.HasPairing(next) && !relay.HasPairing(PayloadCrypto.Sha256Base64(code)), 15);

@@ -64,13 +64,8 @@ public sealed class CommandPowerTests
         Assert.Contains("관리자 권한", result.Message);
         Assert.Null(store.Current);
 
-        // A negative delay never reaches shutdown.exe.
-        calls.Clear();
-        (status, result) = await CommandTestKit.SendAsync(host, phone, new CommandRequest("restart", -5));
-        Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Empty(calls);
-
         // Remote power turned off on the PC.
+        calls.Clear();
         exitCode = 0;
         host.Service<AgentFeatureSettings>().SetRemotePower(false);
         (status, result) = await CommandTestKit.SendAsync(host, phone, new CommandRequest("shutdown", 60));

@@ -6,6 +6,8 @@ using System.Threading.Channels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using RigRoom.Servers;
 using RigRoom.Core;
 
 namespace RigRoom.Tests;
@@ -223,23 +225,20 @@ public sealed class TestPhone : IAsyncDisposable
     }
 }
 
-// A tiny loopback relay speaking the stand-in's protocol (stubs/Servers/Relay.cs), one phone per proof;
-// it keeps every frame it received (Seen) so tests can look at what a relay sees.
+// The stand-in relay (stubs/Servers/Relay.cs) on a loopback port, behind a tap that notes the open sockets and every
+// frame the relay receives (Seen), so tests can look at what a relay sees.
 public sealed class TestRelay : IAsyncDisposable
 {
-    private readonly ConcurrentDictionary<string, WebSocket> _devices = new(), _phones = new(), _pairing = new();
-    private readonly ConcurrentDictionary<string, int> _deviceFrames = new(), _deviceConnects = new();
-    private readonly SemaphoreSlim _sending = new(1, 1);
+    private readonly ConcurrentDictionary<string, int> _open = new(), _connects = new(), _frames = new();
     private WebApplication _app = null!;
-    private TaskCompletionSource<string>? _reply;
 
     public string Url { get; private set; } = "";
     public HttpClient Client { get; private set; } = null!;
     public ConcurrentQueue<string> Seen { get; } = new();
-    public bool HasDevice(string proof) => _devices.ContainsKey(proof);
-    public bool HasPairing(string codeProof) => _pairing.ContainsKey(codeProof);
-    public int DeviceFrames(string proof) => _deviceFrames.GetValueOrDefault(proof);
-    public int DeviceConnects(string proof) => _deviceConnects.GetValueOrDefault(proof);
+    public bool HasDevice(string proof) => _open.GetValueOrDefault("/ws/device " + proof) > 0;
+    public bool HasPairing(string codeProof) => _open.GetValueOrDefault("/ws/pairing " + codeProof) > 0;
+    public int DeviceFrames(string proof) => _frames.GetValueOrDefault("/ws/device " + proof);
+    public int DeviceConnects(string proof) => _connects.GetValueOrDefault("/ws/device " + proof);
 
     public static async Task WaitUntilAsync(Func<bool> condition, int seconds)
     {
@@ -258,61 +257,29 @@ public sealed class TestRelay : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         var app = relay._app = builder.Build();
         app.UseWebSockets();
-        app.Map("/ws/device", async (HttpContext context) =>
+        app.Use(async (context, next) =>
         {
-            var proof = context.Request.Query["proof"].ToString();
-            using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            relay._devices[proof] = socket;
-            relay._deviceConnects.AddOrUpdate(proof, 1, (_, count) => count + 1);
-            if (relay._phones.ContainsKey(proof)) await relay.SendAsync(socket, Subscribers(1));
-            await relay.RelayAsync(socket, text =>
+            var sockets = context.Features.Get<IHttpWebSocketFeature>()!;
+            var key = $"{context.Request.Path} {context.Request.Query["proof"]}{context.Request.Query["code"]}";
+            var accepted = false;
+            context.Features.Set<IHttpWebSocketFeature>(new Tap(sockets, () =>
             {
-                relay._deviceFrames.AddOrUpdate(proof, 1, (_, count) => count + 1);
-                return relay._phones.TryGetValue(proof, out var phone) ? relay.SendAsync(phone, text) : Task.CompletedTask;
-            });
-            relay._devices.TryRemove(new(proof, socket));
+                accepted = true;
+                relay._connects.AddOrUpdate(key, 1, (_, count) => count + 1);
+                relay._open.AddOrUpdate(key, 1, (_, count) => count + 1);
+            }, text =>
+            {
+                relay.Seen.Enqueue(text);
+                relay._frames.AddOrUpdate(key, 1, (_, count) => count + 1);
+            }));
+            try { await next(context); }
+            finally { if (accepted) relay._open.AddOrUpdate(key, 0, (_, count) => count - 1); }
         });
-        app.Map("/ws/phone", async (HttpContext context) =>
-        {
-            var proof = context.Request.Query["proof"].ToString();
-            using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            relay._phones[proof] = socket;
-            if (relay._devices.TryGetValue(proof, out var device)) await relay.SendAsync(device, Subscribers(1));
-            await relay.RelayAsync(socket, text =>
-                relay._devices.TryGetValue(proof, out var target) ? relay.SendAsync(target, text) : Task.CompletedTask);
-            if (relay._phones.TryRemove(new(proof, socket)) && relay._devices.TryGetValue(proof, out device))
-                await relay.SendAsync(device, Subscribers(0));
-        });
-        app.Map("/ws/pairing", async (HttpContext context) =>
-        {
-            var code = context.Request.Query["code"].ToString();
-            using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            relay._pairing[code] = socket;
-            await relay.RelayAsync(socket, text => Task.FromResult(relay._reply?.TrySetResult(text)));
-            relay._pairing.TryRemove(new(code, socket));
-        });
-        app.MapPost("/api/pair", async (HttpContext context) =>
-        {
-            using var body = await JsonDocument.ParseAsync(context.Request.Body);
-            if (!relay._pairing.TryGetValue(body.RootElement.GetProperty("code").GetString()!, out var socket)) return Results.NotFound();
-            relay._reply = new(TaskCreationOptions.RunContinuationsAsynchronously);
-            await relay.SendAsync(socket, body.RootElement.GetProperty("request").GetRawText());
-            return Results.Content(await relay._reply.Task.WaitAsync(TimeSpan.FromSeconds(10)), "application/json");
-        });
+        new Relay().Map(app);
         await app.StartAsync();
         relay.Url = app.Urls.First();
         relay.Client = new HttpClient { BaseAddress = new Uri(relay.Url) };
         return relay;
-    }
-
-    private static string Subscribers(int count) => $$"""{"relayControl":"subscribers","count":{{count}}}""";
-
-    private async Task SendAsync(WebSocket socket, string text)
-    {
-        await _sending.WaitAsync();
-        try { await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None); }
-        catch (Exception error) when (error is WebSocketException or IOException or OperationCanceledException) { }
-        finally { _sending.Release(); }
     }
 
     public static async Task PumpAsync(WebSocket socket, Func<string, Task> deliver)
@@ -335,18 +302,47 @@ public sealed class TestRelay : IAsyncDisposable
         catch (Exception error) when (error is WebSocketException or IOException or ObjectDisposedException or OperationCanceledException) { }
     }
 
-    private Task RelayAsync(WebSocket socket, Func<string, Task> deliver) =>
-        PumpAsync(socket, text =>
-        {
-            Seen.Enqueue(text);
-            return deliver(text);
-        });
-
     public async ValueTask DisposeAsync()
     {
         Client.Dispose();
-        foreach (var socket in _devices.Values.Concat(_phones.Values).Concat(_pairing.Values)) socket.Abort();
         await _app.StopAsync();
         await _app.DisposeAsync();
+    }
+
+    private sealed class Tap(IHttpWebSocketFeature inner, Action accepted, Action<string> received) : IHttpWebSocketFeature
+    {
+        public bool IsWebSocketRequest => inner.IsWebSocketRequest;
+
+        public async Task<WebSocket> AcceptAsync(WebSocketAcceptContext context)
+        {
+            var socket = new TapSocket(await inner.AcceptAsync(context), received);
+            accepted();
+            return socket;
+        }
+    }
+
+    // Passes everything to the accepted socket and hands each whole text frame it receives to the tap.
+    private sealed class TapSocket(WebSocket inner, Action<string> received) : WebSocket
+    {
+        private readonly MemoryStream _frame = new();
+        public override WebSocketCloseStatus? CloseStatus => inner.CloseStatus;
+        public override string? CloseStatusDescription => inner.CloseStatusDescription;
+        public override WebSocketState State => inner.State;
+        public override string? SubProtocol => inner.SubProtocol;
+        public override void Abort() => inner.Abort();
+        public override void Dispose() => inner.Dispose();
+        public override Task CloseAsync(WebSocketCloseStatus status, string? description, CancellationToken token) => inner.CloseAsync(status, description, token);
+        public override Task CloseOutputAsync(WebSocketCloseStatus status, string? description, CancellationToken token) => inner.CloseOutputAsync(status, description, token);
+        public override Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType type, bool end, CancellationToken token) => inner.SendAsync(buffer, type, end, token);
+
+        public override async Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> buffer, CancellationToken token)
+        {
+            var result = await inner.ReceiveAsync(buffer, token);
+            _frame.Write(buffer.Array!, buffer.Offset, result.Count);
+            if (!result.EndOfMessage) return result;
+            if (result.MessageType == WebSocketMessageType.Text) received(Encoding.UTF8.GetString(_frame.ToArray()));
+            _frame.SetLength(0);
+            return result;
+        }
     }
 }

@@ -11,11 +11,11 @@ public sealed class AgentOptions
     public string? WindowsAccount { get; init; }
     public TimeSpan PairingLifetime { get; init; } = TimeSpan.FromMinutes(10);
     public string StateDirectory { get; init; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RigRoom");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RigRoom");
     public string FileTransferDirectory { get; init; } = DefaultFileTransferDirectory;
 
     public static string DefaultFileTransferDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "RigRoom");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "RigRoom");
 
     public static AgentOptions FromEnvironment() =>
         new()
@@ -35,7 +35,7 @@ public sealed class AgentOptions
                 StringComparison.OrdinalIgnoreCase),
             WindowsAccount = Environment.GetEnvironmentVariable("RIGROOM_WINDOWS_ACCOUNT"),
             StateDirectory = Environment.GetEnvironmentVariable("RIGROOM_STATE_DIR") ??
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RigRoom"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RigRoom"),
             FileTransferDirectory = Environment.GetEnvironmentVariable("RIGROOM_FILE_TRANSFER_DIR") ??
                 DefaultFileTransferDirectory
         };

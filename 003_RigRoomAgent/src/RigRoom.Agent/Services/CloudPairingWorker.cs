@@ -91,11 +91,8 @@ public sealed class CloudPairingWorker : BackgroundService
             {
                 try
                 {
-                    var connectedAt = DateTimeOffset.UtcNow;
                     await RunConnectedAsync(stoppingToken);
-                    consecutiveFailures = DateTimeOffset.UtcNow - connectedAt >= TimeSpan.FromSeconds(30)
-                        ? 0
-                        : Math.Min(consecutiveFailures + 1, 4);
+                    consecutiveFailures = 0;
                 }
                 catch (Exception exception) when (exception is WebSocketException or HttpRequestException or JsonException or IOException or UriFormatException or OperationCanceledException)
                 {
@@ -159,7 +156,7 @@ public sealed class CloudPairingWorker : BackgroundService
             return PayloadCrypto.Encrypt("pairingError", new { error = "Pairing code is invalid or expired." }, key);
         }
 
-        if (!_pairing.Consume(request.Code))
+        if (request.Code is null || !_pairing.Consume(request.Code))
         {
             return PayloadCrypto.Encrypt("pairingError", new { error = "Pairing code is invalid or expired." }, key);
         }

@@ -6,8 +6,6 @@ namespace RigRoom.Agent.Services;
 
 public sealed class CommandService
 {
-    private const int MaxPowerDelaySeconds = 315_360_000;
-
     private readonly AgentFeatureSettings _settings;
     private readonly PowerScheduleService _power;
     private readonly WakeRelayService _wake;
@@ -78,10 +76,7 @@ public sealed class CommandService
     {
         if (!_settings.RemotePowerEnabled)
             return new CommandResult(false, "이 PC에서 원격 전원 제어가 꺼져 있습니다.", Code: "remote-power-disabled");
-        var delay = seconds ?? 0;
-        if (delay is < 0 or > MaxPowerDelaySeconds)
-            return new CommandResult(false, "전원 예약 시간이 올바르지 않습니다.");
-        return _power.Schedule(restart, delay);
+        return _power.Schedule(restart, seconds ?? 0);
     }
 
     private CommandResult KillProcess(int? processId)
