@@ -20,7 +20,7 @@ public sealed class BackgroundModeTests
     [InlineData(false, 5, true, false)]   // heartbeat still fresh
     [InlineData(false, 600, true, false)] // too old to be this session
     [InlineData(false, 20, false, false)] // another program's heartbeat
-    public void MainProgramIsRecoveredOnlyAfterItsOwnRecentCrash(bool graceful, int secondsAgo, bool sameTarget, bool expected)
+    public void MainProgramIsRecoveredOnlyAfterItsOwnRecentCrash(bool graceful, int secondsAgo, bool agentBeside, bool expected)
     {
         var directory = TestFiles.NewDirectory();
         try
@@ -29,7 +29,7 @@ public sealed class BackgroundModeTests
             var target = Path.Combine(directory, "RigRoom.exe");
             File.WriteAllText(target, "");
             var health = new AgentHealthHeartbeatService.AgentHealthState(
-                4242, sameTarget ? target : Path.Combine(directory, "Other.exe"), now.AddHours(-1), now.AddSeconds(-secondsAgo), graceful);
+                4242, Path.Combine(directory, agentBeside ? (OperatingSystem.IsWindows() ? "RigRoom.Agent.exe" : "RigRoom.Agent") : "Other.exe"), now.AddHours(-1), now.AddSeconds(-secondsAgo), graceful);
             File.WriteAllText(Path.Combine(directory, AgentHealthHeartbeatService.FileName), JsonSerializer.Serialize(health, Web));
 
             Assert.Equal(expected, StarterAgent.ShouldRecoverMainProgram(directory, target, now));

@@ -79,6 +79,15 @@ public sealed class UpdateTests
     }
 
     [Fact]
+    public void FileVersionIsTheVersionsMajorMinorThenTheBuild()
+    {
+        // StartSetupInstaller compares whole file versions; the starter only their first two numbers, with its own.
+        var rigRoom = FileVersionInfo.GetVersionInfo(typeof(ApplicationUpdater).Assembly.Location);
+        var build = (long)Invoke("ParseBuild", rigRoom.ProductVersion)!;
+        Assert.Equal($"{typeof(StarterAgent).Assembly.GetName().Version!.ToString(2)}.{build / 10000 % 10000}.{build % 10000}", rigRoom.FileVersion);
+    }
+
+    [Fact]
     public void StartApply_RefusesAnotherProgramOrAnOlderRigRoom()
     {
         var rigRoom = typeof(ApplicationUpdater).Assembly.Location;

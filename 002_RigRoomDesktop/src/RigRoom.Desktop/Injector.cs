@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using RigRoom.Agent.Services;
 using RigRoom.Core;
 
 namespace RigRoom.Desktop;
@@ -142,6 +143,8 @@ internal sealed class Injector : Form
     protected override async void OnShown(EventArgs e)
     {
         base.OnShown(e);
+        // A required update must be installed first: nothing here may be used until the check allows it.
+        SetUsable(false);
         Lordario.Updates.UpdateSession.ConfirmAppStarted("RigRoom", _args, ApplicationUpdater.CurrentBuild);
         ApplicationUpdater.ReportCompletedOnlineUpdate(_args);
         if (!await ApplicationUpdater.EnforceOnlineAtStartupAsync(this))
@@ -149,6 +152,8 @@ internal sealed class Injector : Form
             Quit();
             return;
         }
+
+        SetUsable(true);
 
         await LordarioAccountService.RefreshAsync();
         ShowAccount();
@@ -193,6 +198,15 @@ internal sealed class Injector : Form
         Show();
         WindowState = FormWindowState.Normal;
         Activate();
+    }
+
+    private void SetUsable(bool usable)
+    {
+        foreach (Control control in Controls)
+        {
+            control.Enabled = usable;
+        }
+        _trayApply.Enabled = usable;
     }
 
     private void Quit()
@@ -248,11 +262,15 @@ internal sealed class Injector : Form
             {
                 agent.Kill();
                 agent.WaitForExit(5000);
+                // Killed, the agent cannot mark its heartbeat graceful itself; otherwise the starter takes Quit for a crash.
+                var healthPath = Path.Combine(StateDirectory, AgentHealthHeartbeatService.FileName);
+                var health = JsonSerializer.Deserialize<AgentHealthHeartbeatService.AgentHealthState>(File.ReadAllText(healthPath), JsonOptions);
+                File.WriteAllText(healthPath, JsonSerializer.Serialize(health! with { Graceful = true }, JsonOptions));
             }
         }
-        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
+        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or IOException or UnauthorizedAccessException or JsonException)
         {
-            // The agent has already exited.
+            // The agent has already exited, or it wrote no heartbeat.
         }
     }
 

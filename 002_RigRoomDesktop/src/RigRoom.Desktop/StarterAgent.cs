@@ -40,7 +40,7 @@ internal static class StarterAgent
             return;
         }
 
-        var stateDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RigRoom");
+        var stateDirectory = Injector.StateDirectory;
         Process.Start(new ProcessStartInfo
         {
             FileName = processPath,
@@ -134,7 +134,8 @@ internal static class StarterAgent
                 File.ReadAllText(healthPath), JsonOptions);
             return state is not null &&
                 (string.IsNullOrWhiteSpace(state.ExecutablePath) ||
-                    string.Equals(Path.GetFullPath(state.ExecutablePath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) &&
+                    // The heartbeat is written by the agent beside the target RigRoom.exe.
+                    string.Equals(Path.GetFullPath(state.ExecutablePath), Path.Combine(Path.GetDirectoryName(Path.GetFullPath(target))!, OperatingSystem.IsWindows() ? "RigRoom.Agent.exe" : "RigRoom.Agent"), StringComparison.OrdinalIgnoreCase)) &&
                 AgentHealthHeartbeatService.IsCrashRecoveryCandidate(state, now ?? DateTimeOffset.UtcNow);
         }
         catch (Exception exception) when (
