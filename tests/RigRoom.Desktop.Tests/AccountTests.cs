@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 
@@ -8,7 +6,7 @@ namespace RigRoom.Desktop.Tests;
 
 /// <summary>
 /// LordarioAccountService's device sign-in against an account server played by an HttpListener on loopback:
-/// its client is pointed at the listener, the browser is an xdg-open that fetches the address it is given.
+/// its client is pointed at the listener, the browser is stubs/xdg-open.
 /// </summary>
 public sealed class AccountTests : IDisposable
 {
@@ -18,9 +16,8 @@ public sealed class AccountTests : IDisposable
     private readonly byte[]? _savedToken;
     private readonly object? _savedHttp = HttpField.GetValue(null), _savedTokenValue = TokenField.GetValue(null);
     private readonly string? _savedPath = Environment.GetEnvironmentVariable("PATH");
-    private readonly string _browser = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rigroom-browser-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly HttpListener _listener = new();
-    private readonly int _port = FreePort();
+    private readonly int _port = StandIns.FreePort();
     private readonly List<string> _requests = [];
     private Func<HttpListenerRequest, (int Status, string Body)> _answer = _ => (404, "{}");
 
@@ -31,10 +28,7 @@ public sealed class AccountTests : IDisposable
         _listener.Start();
         _ = ServeAsync();
         HttpField.SetValue(null, new HttpClient(new ToListener(_port)) { Timeout = TimeSpan.FromSeconds(20) });
-        var browser = Path.Combine(_browser, "xdg-open");
-        File.WriteAllText(browser, "#!/bin/sh\nexec curl --silent --output /dev/null \"$1\"\n");
-        Process.Start("chmod", $"+x \"{browser}\"")!.WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", _browser + Path.PathSeparator + _savedPath);
+        Environment.SetEnvironmentVariable("PATH", StandIns.Stubs + Path.PathSeparator + _savedPath);
     }
 
     [Fact]
@@ -90,7 +84,6 @@ public sealed class AccountTests : IDisposable
         TokenField.SetValue(null, _savedTokenValue);
         typeof(LordarioAccountService).GetProperty("Current")!.SetValue(null, null);
         Environment.SetEnvironmentVariable("PATH", _savedPath);
-        Directory.Delete(_browser, true);
         if (_savedToken is null) File.Delete(_tokenPath);
         else File.WriteAllBytes(_tokenPath, _savedToken);
     }
@@ -119,23 +112,4 @@ public sealed class AccountTests : IDisposable
 
     private static FieldInfo Field(string name) =>
         typeof(LordarioAccountService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!;
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    /// <summary>Sends what the service addresses to https://accounts.example to the listener instead.</summary>
-    private sealed class ToListener(int port) : DelegatingHandler(new HttpClientHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            request.RequestUri = new Uri($"http://127.0.0.1:{port}{request.RequestUri!.PathAndQuery}");
-            return base.SendAsync(request, cancellationToken);
-        }
-    }
 }

@@ -1,9 +1,9 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Windows.Forms;
 using RigRoom.Agent.Services;
 using RigRoom.Core;
 
@@ -63,26 +63,17 @@ public sealed class BackgroundModeTests
     public async Task StarterAnswersPhoneCommandsThroughTheRelay()
     {
         var directory = TestFiles.NewDirectory();
-        var client = new PairedClient("phone", "access-token-1", Convert.ToBase64String(Enumerable.Range(1, 32).Select(value => (byte)value).ToArray()), DateTimeOffset.UtcNow);
-        File.WriteAllText(Path.Combine(directory, "identity.json"), JsonSerializer.Serialize(new AgentIdentity("device-1", new[] { client })));
-        var relay = new TcpListener(IPAddress.Loopback, 0);
-        relay.Start();
+        var client = Pair(directory);
+        using var relay = new StandIns(StandIns.FreePort());
         var previousRelay = Environment.GetEnvironmentVariable("RIGROOM_RELAY_URL");
-        Environment.SetEnvironmentVariable("RIGROOM_RELAY_URL", $"http://127.0.0.1:{((IPEndPoint)relay.LocalEndpoint).Port}");
+        Environment.SetEnvironmentVariable("RIGROOM_RELAY_URL", $"http://127.0.0.1:{relay.Port}");
         var starter = Task.Run(() => StarterAgent.TryHandle(new[]
         {
             "--starter-agent", "--state-dir", directory, "--target", DesktopExecutable, "--instance-suffix", "tests"
         }));
         try
         {
-            using var device = await relay.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(20));
-            var (path, query) = await AcceptWebSocketAsync(device.GetStream());
-            Assert.Equal("/ws/device", path);
-            Assert.Equal("device-1", query["deviceId"]);
-            Assert.Equal(PayloadCrypto.Sha256Base64(client.AccessToken), query["proof"]);
-            Assert.Equal("starter", query["channel"]);
-            using var socket = CreateServerSocket(device.GetStream());
-
+            using var socket = await PhoneAsync(relay.Port, client);
             var version = typeof(StarterAgent).Assembly.GetName().Version!;
             var ready = await SendAsync(socket, client, new CommandRequest("starter-status", Argument: $"{{\"version\":\"{version.Major}.{version.Minor}.0\"}}", RequestId: "status-1"));
             Assert.True(ready.Accepted, ready.Message);
@@ -110,7 +101,83 @@ public sealed class BackgroundModeTests
             StarterAgent.TryHandle(new[] { "--stop-starter", "--instance-suffix", "tests" });
             Assert.True(await starter.WaitAsync(TimeSpan.FromSeconds(10)));
             Environment.SetEnvironmentVariable("RIGROOM_RELAY_URL", previousRelay);
-            relay.Stop();
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public async Task RigRoomWaitsForTheFeed_ThenStartsItsAgentAndAStarterOnItsStateFolder_AndQuitsGracefully()
+    {
+        var directory = TestFiles.NewDirectory();
+        var client = Pair(directory);
+        var (port, agentPort) = (StandIns.FreePort(), StandIns.FreePort());
+        var environment = new Dictionary<string, string?>
+        {
+            ["RIGROOM_STATE_DIR"] = directory, ["RIGROOM_AGENT_PORT"] = agentPort.ToString(), ["RIGROOM_RELAY_URL"] = $"http://127.0.0.1:{port}"
+        };
+        foreach (var name in environment.Keys.ToArray())
+        {
+            (environment[name], var value) = (Environment.GetEnvironmentVariable(name), environment[name]);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+        Dialogs.Capture(() => { }); // a display for the window
+        // RigRoom.exe (its agent copied beside it) as the entry assembly of a domain of its own, as Environment.ProcessPath reads it.
+        var domain = AppDomain.CreateDomain("RigRoom", null, AppDomain.CurrentDomain.SetupInformation);
+        var desktop = (Desktop)domain.CreateInstanceAndUnwrap(typeof(Desktop).Assembly.FullName, typeof(Desktop).FullName);
+        desktop.PointAt(port);
+        var main = new Thread(() => domain.ExecuteAssembly(DesktopExecutable));
+        main.SetApartmentState(ApartmentState.STA);
+        main.Start();
+        StandIns? servers = null;
+        try
+        {
+            // The feed does not answer yet: the check offers to try again, and nothing in the window can be used.
+            Eventually(() => desktop.Asking);
+            Assert.Equal(0, desktop.Usable);
+            servers = new StandIns(port);
+            desktop.TryAgain();
+            using var http = new HttpClient();
+            Eventually(() => http.GetAsync($"http://127.0.0.1:{agentPort}/api/v1/setup").ContinueWith(answer => answer.Status == TaskStatus.RanToCompletion && answer.Result.IsSuccessStatusCode).Result);
+            Assert.Equal(7, desktop.Usable);
+            using (var socket = await PhoneAsync(port, client))
+            {
+                Assert.True((await SendAsync(socket, client, new CommandRequest("starter-status", RequestId: "status-1"))).Accepted);
+            }
+
+            desktop.Quit();
+            Assert.True(main.Join(30_000));
+            var health = JsonSerializer.Deserialize<AgentHealthHeartbeatService.AgentHealthState>(File.ReadAllText(Path.Combine(directory, AgentHealthHeartbeatService.FileName)), Web)!;
+            Assert.True(health.Graceful);
+        }
+        finally
+        {
+            if (main.IsAlive) desktop.Quit();
+            foreach (var starter in ProcessesNaming(DesktopExecutable)) Process.GetProcessById(starter).Kill();
+            servers?.Dispose();
+            foreach (var variable in environment) Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public void ApplyUpdateReplacesTheInstalledRigRoomAndStartsIt()
+    {
+        var directory = TestFiles.NewDirectory();
+        // The installed RigRoom.exe where a LocalAppData of this directory puts it.
+        var target = Path.Combine(directory, "Programs", "RigRoom", "RigRoom.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        File.WriteAllText(target, "an older RigRoom");
+        using var previous = Process.Start("true")!;
+        previous.WaitForExit();
+        Dialogs.Capture(() => { }); // a display for the RigRoom it starts
+        try
+        {
+            Assert.Equal(0, RunDesktop(directory, "--apply-update", target, previous.Id.ToString()));
+            Assert.Equal(File.ReadAllBytes(DesktopExecutable), File.ReadAllBytes(target));
+            Process.GetProcessById(Assert.Single(ProcessesNaming(target))).Kill();
+        }
+        finally
+        {
             Directory.Delete(directory, true);
         }
     }
@@ -138,11 +205,28 @@ public sealed class BackgroundModeTests
         }
     }
 
+    private static PairedClient Pair(string directory)
+    {
+        var client = new PairedClient("phone", "access-token-1", Convert.ToBase64String(Enumerable.Range(1, 32).Select(value => (byte)value).ToArray()), DateTimeOffset.UtcNow);
+        File.WriteAllText(Path.Combine(directory, "identity.json"), JsonSerializer.Serialize(new AgentIdentity("device-1", new[] { client })));
+        return client;
+    }
+
+    private static async Task<WebSocket> PhoneAsync(int port, PairedClient client)
+    {
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws/phone?deviceId=device-1&proof={Uri.EscapeDataString(PayloadCrypto.Sha256Base64(client.AccessToken))}&channel=starter"), CancellationToken.None);
+        return socket;
+    }
+
     private static async Task<CommandResult> SendAsync(WebSocket socket, PairedClient client, CommandRequest request)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(PayloadCrypto.Encrypt("command", request, client.EncryptionKey), Web);
-        await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
-        var receipt = await ReceiveAsync(socket);
+        // The relay drops what the phone sends while the starter is not connected yet: send again until it answers.
+        var answer = ReceiveAsync(socket);
+        do await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        while (await Task.WhenAny(answer, Task.Delay(3000)) != answer);
+        var receipt = await answer;
         Assert.Equal("commandReceipt", receipt.Type);
         Assert.Equal("received", PayloadCrypto.Decrypt<CommandResult>(receipt, client.EncryptionKey).Status);
         var result = await ReceiveAsync(socket);
@@ -173,37 +257,58 @@ public sealed class BackgroundModeTests
         {
             UseShellExecute = false
         };
-        start.EnvironmentVariables["RIGROOM_STATE_DIR"] = stateDirectory;
+        start.EnvironmentVariables["RIGROOM_STATE_DIR"] = start.EnvironmentVariables["HOME"] = start.EnvironmentVariables["XDG_DATA_HOME"] = stateDirectory;
         using var process = Process.Start(start)!;
         Assert.True(process.WaitForExit(60_000));
         return process.ExitCode;
     }
 
-    /// <summary>The relay's side of the WebSocket handshake; returns the request's path and query.</summary>
-    private static async Task<(string Path, Dictionary<string, string> Query)> AcceptWebSocketAsync(Stream stream)
+    private static void Eventually(Func<bool> condition)
     {
-        var header = new StringBuilder();
-        while (!header.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+        for (var attempt = 0; !condition(); attempt++)
         {
-            var value = stream.ReadByte();
-            Assert.NotEqual(-1, value);
-            header.Append((char)value);
+            Assert.True(attempt < 120, "Timed out.");
+            Thread.Sleep(500);
         }
-        var lines = header.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        var key = lines.Single(line => line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase)).Substring(18).Trim();
-        using var sha1 = System.Security.Cryptography.SHA1.Create();
-        var accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-        var response = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
-        await stream.WriteAsync(response, 0, response.Length);
-
-        var target = new Uri(new Uri("http://127.0.0.1"), lines[0].Split(' ')[1]);
-        var query = target.Query.TrimStart('?').Split('&').Select(pair => pair.Split(new[] { '=' }, 2))
-            .ToDictionary(pair => Uri.UnescapeDataString(pair[0]), pair => Uri.UnescapeDataString(pair.Length > 1 ? pair[1] : ""));
-        return (target.AbsolutePath, query);
     }
 
-    // Mono's runtime has WebSocket.CreateFromStream, as .NET has; the net48 reference assemblies do not list it.
-    private static WebSocket CreateServerSocket(Stream stream) =>
-        (WebSocket)typeof(WebSocket).GetMethod("CreateFromStream", new[] { typeof(Stream), typeof(bool), typeof(string), typeof(TimeSpan) })!
-            .Invoke(null, new object?[] { stream, true, null, TimeSpan.FromMinutes(1) })!;
+    /// <summary>The processes whose command line names this text.</summary>
+    private static IEnumerable<int> ProcessesNaming(string text) =>
+        Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => int.TryParse(name, out _) && Read(Path.Combine("/proc", name, "cmdline")).Contains(text)).Select(int.Parse).ToArray();
+
+    private static string Read(string path)
+    {
+        try { return File.ReadAllText(path); }
+        catch (IOException) { return ""; }
+    }
+}
+
+/// <summary>Runs in RigRoom.exe's own application domain: points it at the stand-ins and looks at and presses its window.</summary>
+internal sealed class Desktop : MarshalByRefObject
+{
+    private static Form Window => Application.OpenForms.OfType<Injector>().First();
+
+    /// <summary>A dialog of the update check is open over the window.</summary>
+    public bool Asking => Application.OpenForms.Count > 1;
+
+    /// <summary>How many of the window's six groups and the tray's Apply update… can be used.</summary>
+    public int Usable => Window.Controls.Cast<Control>().Select(control => control.Enabled).Append(Item("_trayApply").Enabled).Count(enabled => enabled);
+
+    public void PointAt(int port)
+    {
+        foreach (var type in new[] { typeof(ApplicationUpdater), typeof(LordarioAccountService) })
+            type.GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new HttpClient(new ToListener(port)));
+    }
+
+    public void TryAgain()
+    {
+        var dialog = Application.OpenForms.Cast<Form>().Last();
+        dialog.Invoke(new Action(() => dialog.DialogResult = DialogResult.OK));
+    }
+
+    /// <summary>The tray's Quit RigRoom.</summary>
+    public void Quit() => Window.Invoke(new Action(() => Item("_trayQuit").PerformClick()));
+
+    private static ToolStripMenuItem Item(string name) =>
+        (ToolStripMenuItem)typeof(Injector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
 }

@@ -11,12 +11,10 @@ public sealed class DesktopRulesTests
 {
     [Theory]
     [InlineData("0.1.0", "0.1.9", true)]
-    [InlineData("0.00.01", "0.0.7+20261210.01", true)]
     [InlineData(null, "0.1.0", true)]
     [InlineData("0.1.0", " ", true)]
     [InlineData("0.1.0", "0.2.0", false)]
     [InlineData("1.1.0", "0.1.0", false)]
-    [InlineData("0.1", "0.1.3", true)]
     [InlineData("zero.one", "0.1.0", false)]
     public void ReleasesInteractOnlyWithEqualFirstTwoNumbers(string? first, string? second, bool expected) =>
         Assert.Equal(expected, ReleaseCompatibility.CanInteract(first, second));

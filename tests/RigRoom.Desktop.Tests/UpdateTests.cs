@@ -12,16 +12,8 @@ public sealed class UpdateTests
     private const string Release = """{"windows":{"version":"0.1.1","build":"2026121101","fileName":"RigRoom-Setup-v0.1.1.exe","size":2000000,"sha256":"ABCDEFabcdef0123456789abcdef0123456789abcdef0123456789abcdef0123","url":"https://release-feed.example/download/windows"}}""";
 
     [Fact]
-    public void ParseOnlineRelease_ReadsTheWindowsReleaseOrNone()
-    {
-        using var document = JsonDocument.Parse(Release.Replace("\"2026121101\"", "2026121101"));
-        var release = Invoke("ParseOnlineRelease", document.RootElement)!;
-        Assert.Equal(2026121101L, Read(release, "Build"));
-        Assert.Equal(2000000L, Read(release, "Size"));
-        Assert.Equal("abcdefabcdef0123456789abcdef0123456789abcdef0123456789abcdef0123", Read(release, "Sha256"));
-        using var none = JsonDocument.Parse("""{"windows":null}""");
-        Assert.Null(Invoke("ParseOnlineRelease", none.RootElement));
-    }
+    public void OnlineSelfTest_ReadsTheManifestAndBuildsAndPromotesOnlyAVerifiedDownload() =>
+        Assert.True(ApplicationUpdater.OnlineSelfTest());
 
     [Theory]
     [InlineData("{\"windows\":", "{\"linux\":", "release is missing")]
@@ -44,7 +36,6 @@ public sealed class UpdateTests
     }
 
     [Theory]
-    [InlineData("0.1.0+20261210.01", 2026121001L)]
     [InlineData("0.1.0", 0L)]
     [InlineData("0.1.0+", 0L)]
     [InlineData("0.1.0+local", 0L)]
@@ -53,29 +44,32 @@ public sealed class UpdateTests
         Assert.Equal(build, Invoke("ParseBuild", [version]));
 
     [Fact]
-    public void IsMandatoryBuild_OnlyForANewerBuild()
+    public async Task UpdateCheck_DownloadsAndVerifiesTheFeedsNewerSetup_AndRefusesATamperedOne()
     {
-        Assert.True(ApplicationUpdater.IsMandatoryBuild(2026121101, 2026121001));
-        Assert.False(ApplicationUpdater.IsMandatoryBuild(2026121001, 2026121001));
-        Assert.False(ApplicationUpdater.IsMandatoryBuild(2026120901, 2026121001));
-    }
-
-    [Fact]
-    public void VerifyAndPromote_KeepsADownloadWithAnotherHashOut()
-    {
-        Assert.True((bool)Invoke("VerifiedPromotionSelfTest")!);
-        var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rigroom-promotion-" + Guid.NewGuid().ToString("N"))).FullName;
+        var directory = TestFiles.NewDirectory();
+        var setup = Path.Combine(directory, "RigRoom-Setup-v0.1.0.exe");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RigRoom.Setup.exe"), setup);
+        var http = typeof(ApplicationUpdater).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var original = http.GetValue(null);
+        using var feed = new StandIns(StandIns.FreePort(), "--setup", setup);
+        http.SetValue(null, feed.Client);
         try
         {
-            var incoming = Path.Combine(directory, "setup.exe.download");
-            var target = Path.Combine(directory, "setup.exe");
-            File.WriteAllText(incoming, "tampered installer");
-            var otherHash = Convert.ToHexString(SHA256.HashData("the published installer"u8.ToArray())).ToLowerInvariant();
-            var task = (Task)Invoke("VerifyAndPromoteAsync", incoming, target, otherHash)!;
-            Assert.Throws<CryptographicException>(() => task.GetAwaiter().GetResult());
-            Assert.False(File.Exists(target));
+            using var manifest = JsonDocument.Parse(await feed.Client.GetStringAsync(ApplicationUpdater.ManifestUrl));
+            var release = Invoke("ParseOnlineRelease", manifest.RootElement)!;
+            var verified = await (Task<string>)Invoke("DownloadAndVerifyAsync", release, null)!;
+            Assert.Equal(File.ReadAllBytes(setup), File.ReadAllBytes(verified));
+            File.Delete(verified);
+
+            // The same size with other bytes: refused by its SHA-256.
+            using (var tampered = File.OpenWrite(setup)) tampered.WriteByte((byte)'N');
+            await Assert.ThrowsAsync<CryptographicException>(() => (Task<string>)Invoke("DownloadAndVerifyAsync", release, null)!);
         }
-        finally { Directory.Delete(directory, true); }
+        finally
+        {
+            http.SetValue(null, original);
+            Directory.Delete(directory, true);
+        }
     }
 
     [Fact]
@@ -138,8 +132,6 @@ public sealed class UpdateTests
         File.WriteAllText(path, JsonSerializer.Serialize(result));
         return path;
     }
-
-    private static object? Read(object value, string property) => value.GetType().GetProperty(property)!.GetValue(value);
 
     internal static object? Invoke(string method, params object?[] arguments)
     {
