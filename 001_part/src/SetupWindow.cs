@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using Lordario.Updates;
 using Microsoft.Win32;
+using RigRoom.Desktop;
 
 namespace RigRoom.Setup;
 
@@ -10,7 +11,6 @@ internal sealed class SetupWindow : Form
     private const string Product = "RigRoom";
     private const string ExecutableName = "RigRoom.exe";
     private const string InstallRegistryPath = @"Software\RigRoom";
-    private const string RunRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string PayloadResourceName = "RigRoom.Setup.payload.zip";
 
     // Korean and Japanese are written here; the other languages come from SetupExtraLocalization.Translate.
@@ -68,7 +68,7 @@ internal sealed class SetupWindow : Form
             Text = T("Start after Windows sign-in"),
             AutoSize = true,
             Location = new Point(20, 124),
-            Checked = !installed.Present || StartsWithWindows(),
+            Checked = !installed.Present || StartupRegistration.IsEnabledForCurrentUser(),
         };
         var startupNote = new Label { Text = T("You can change this later in Task Manager."), ForeColor = SystemColors.GrayText, AutoSize = true, Location = new Point(38, 148) };
         _desktopShortcut = new CheckBox { Text = T("Create desktop shortcut"), AutoSize = true, Location = new Point(20, 176), Checked = true };
@@ -147,6 +147,7 @@ internal sealed class SetupWindow : Form
         {
             await Task.Run(() => InstallAsync(directory, startup, desktopShortcut));
             StartInstalled(directory);
+            Enabled = true; // Mono ignores Close() on a disabled form.
             Close();
         }
         catch (Exception error)
@@ -164,7 +165,8 @@ internal sealed class SetupWindow : Form
         using (var payload = OpenPayload()) ExtractPayload(payload, directory);
         var target = Path.Combine(directory, ExecutableName);
         RecordInstallation(directory);
-        ApplyStartup(target, startup);
+        if (!(startup ? StartupRegistration.EnsureForCurrentUser(target) : StartupRegistration.DisableForCurrentUser()))
+            throw new IOException("The Windows startup choice could not be saved.");
         if (OperatingSystem.IsWindows()) ApplyShortcuts(target, desktopShortcut);
     }
 
@@ -237,20 +239,6 @@ internal sealed class SetupWindow : Form
         var version = FileVersionInfo.GetVersionInfo(target).FileVersion;
         if (!string.IsNullOrWhiteSpace(version))
             key.SetValue("InstalledVersion", version, RegistryValueKind.String);
-    }
-
-    private static bool StartsWithWindows()
-    {
-        using var key = Registry.CurrentUser.OpenSubKey(RunRegistryPath);
-        return key?.GetValue(Product) is string value && !string.IsNullOrWhiteSpace(value);
-    }
-
-    private static void ApplyStartup(string target, bool enabled)
-    {
-        using var key = Registry.CurrentUser.CreateSubKey(RunRegistryPath, true)
-            ?? throw new IOException("The Windows startup choice could not be saved.");
-        if (enabled) key.SetValue(Product, $"\"{target}\"", RegistryValueKind.String);
-        else key.DeleteValue(Product, false);
     }
 
     private static void ApplyShortcuts(string target, bool desktop)
