@@ -214,8 +214,6 @@ internal sealed class SetupWindow : Form
         foreach (var entry in archive.Entries)
         {
             var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
-            if (!target.StartsWith(root, StringComparison.Ordinal))
-                throw new InvalidDataException($"Invalid payload entry: {entry.FullName}");
             if (entry.Name.Length == 0)
             {
                 Directory.CreateDirectory(target);

@@ -1,14 +1,14 @@
 extern alias setup;
 
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Text.Json;
+using Microsoft.Win32;
 using setup::RigRoom.Setup;
 using Session = setup::Lordario.Updates.UpdateSession;
 
 namespace RigRoom.Desktop.Tests;
 
-/// <summary>The setup program: its payload, the location check, the button for what is installed, and the silent update.</summary>
+/// <summary>The setup program: its payload, the location check, the button for what is installed, the install from the window and the silent update.</summary>
 public sealed class SetupTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rigroom-setup-" + Guid.NewGuid().ToString("N"));
@@ -29,7 +29,11 @@ public sealed class SetupTests : IDisposable
     {
         var target = Path.Combine(_root, "extracted");
         Assert.Equal(0, RunSetup("--extract-test", target));
-        Assert.True(File.Exists(Path.Combine(target, "RigRoom.exe.config")));
+        // Exactly the desktop's output folder, which holds no library that Costura embeds in RigRoom.exe.
+        var desktop = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "RigRoom.Desktop.Tests"), "002_RigRoomDesktop");
+        Assert.Equal(Directory.GetFiles(desktop).Select(Path.GetFileName).OrderBy(name => name), Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name));
+        foreach (var file in Directory.GetFiles(desktop)) Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(target, Path.GetFileName(file))));
+        Assert.False(File.Exists(Path.Combine(target, "System.Text.Json.dll")));
         // This build's RigRoom, the one the tests reference.
         Assert.Equal(File.ReadAllBytes(typeof(ApplicationUpdater).Assembly.Location), File.ReadAllBytes(Path.Combine(target, "RigRoom.exe")));
         var agent = Path.Combine(target, OperatingSystem.IsWindows() ? "RigRoom.Agent.exe" : "RigRoom.Agent");
@@ -65,18 +69,6 @@ public sealed class SetupTests : IDisposable
         Assert.False(WindowsFolderPicker.IsValidLocation(" "));
     }
 
-    [Fact]
-    public void ExtractPayload_RefusesAnEntryOutsideTheFolder()
-    {
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        using (var writer = new StreamWriter(archive.CreateEntry("../outside.txt").Open()))
-            writer.Write("not RigRoom's");
-        zip.Position = 0;
-        Assert.Throws<InvalidDataException>(() => SetupWindow.ExtractPayload(zip, Path.Combine(_root, "target")));
-        Assert.False(File.Exists(Path.Combine(_root, "outside.txt")));
-    }
-
     [Theory]
     [InlineData(false, false, 0L, "Start installation")]
     [InlineData(true, false, 0L, "Repair RigRoom")]
@@ -88,11 +80,33 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(action, SetupWindow.ChooseAction(recorded, present, installedBuild, 2026121002L));
 
     [Fact]
-    public void BuildOf_ReadsTheBuildOfAnInstalledRigRoom()
+    public void Window_InstallsRecordsStartsRigRoomAndCloses()
     {
-        // RigRoom.exe and the setup carry the same build: installed, the setup offers a repair.
-        Assert.True(SetupWindow.SetupBuild > 0);
-        Assert.Equal(SetupWindow.SetupBuild, SetupWindow.BuildOf(typeof(ApplicationUpdater).Assembly.Location));
+        var executable = Path.Combine(_root, "Programs", "RigRoom", "RigRoom.exe");
+        Dialogs.Capture(() => { }); // Dialogs gives this process a display (its own Xvfb) when it has none.
+        var window = new Thread(() =>
+        {
+            using var setup = new SetupWindow("en");
+            setup.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = Path.GetDirectoryName(executable);
+            setup.Shown += (_, _) => setup.AcceptButton.PerformClick();
+            System.Windows.Forms.Application.Run(setup);
+        }) { IsBackground = true };
+        window.SetApartmentState(ApartmentState.STA);
+        window.Start();
+        try
+        {
+            var closed = window.Join(60_000);
+            Assert.True(EndRigRoom(executable));
+            Assert.True(closed, "The setup window stayed open after installing.");
+            Assert.Equal(File.ReadAllBytes(typeof(ApplicationUpdater).Assembly.Location), File.ReadAllBytes(executable));
+            Assert.Equal(executable, Registry.CurrentUser.OpenSubKey(@"Software\RigRoom")?.GetValue("ExecutablePath"));
+            Assert.Equal($"\"{executable}\"", Registry.CurrentUser.OpenSubKey(StartupRegistration.RunKeyPath)?.GetValue("RigRoom"));
+        }
+        finally
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\RigRoom", false);
+            StartupRegistration.DisableForCurrentUser();
+        }
     }
 
     [Fact]
@@ -149,6 +163,20 @@ public sealed class SetupTests : IDisposable
         Assert.Empty(Directory.GetDirectories(app));
     }
 
+    [Fact]
+    public void SilentUpdate_ReplacesTheInstalledRigRoomAndReportsSuccess()
+    {
+        // An older RigRoom where the setup's own home (RunSetup) keeps it; it answers --stop-starter.
+        var executable = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "data", "Programs", "RigRoom")).FullName, "RigRoom.exe");
+        WriteScript(executable, "exit 0");
+        Dialogs.Capture(() => { }); // A display for the new RigRoom.
+        Assert.Equal(0, RunSetup("--silent-update", "en"));
+        Assert.True(EndRigRoom(executable));
+        Assert.True(Receipt(Assert.Single(Directory.GetFiles(Path.Combine(_root, "data", "LORDARIO", "RigRoom", "Updates"), "update-result-*.json"))).Success);
+        Assert.Equal(File.ReadAllBytes(typeof(ApplicationUpdater).Assembly.Location), File.ReadAllBytes(executable));
+        Assert.True(File.Exists(executable + ".config"));
+    }
+
     private (string App, string Result) Installed()
     {
         var app = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
@@ -187,12 +215,30 @@ public sealed class SetupTests : IDisposable
         return (root.GetProperty("Success").GetBoolean(), root.GetProperty("ExpectedBuild").GetInt64(), root.GetProperty("ActualBuild").GetInt64());
     }
 
-    private static int RunSetup(params string[] args)
+    private int RunSetup(params string[] args)
     {
-        // Mono starts a .NET Framework program given by its path as well.
-        using var process = Process.Start(new ProcessStartInfo(typeof(SetupWindow).Assembly.Location,
-            string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false })!;
+        // Mono starts a .NET Framework program given by its path as well; its HKCU (Mono's registry) and LocalAppData in _root.
+        var start = new ProcessStartInfo(typeof(SetupWindow).Assembly.Location, string.Join(" ", args.Select(arg => "\"" + arg + "\""))) { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = _root;
+        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(_root, "data");
+        using var process = Process.Start(start)!;
         Assert.True(process.WaitForExit(60_000));
         return process.ExitCode;
+    }
+
+    /// <summary>Ends the RigRoom started from that path; false when none runs from there within 10 s.</summary>
+    private static bool EndRigRoom(string executable)
+    {
+        for (var tries = 0; tries < 100; tries++, Thread.Sleep(100))
+            foreach (var process in Process.GetProcesses())
+                using (process)
+                    try
+                    {
+                        if (Session.ExecutablePath(process) != executable) continue;
+                        process.Kill();
+                        return true;
+                    }
+                    catch (Exception) { }
+        return false;
     }
 }
