@@ -88,7 +88,12 @@ public sealed class SetupTests : IDisposable
         {
             using var setup = new SetupWindow("en");
             setup.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = Path.GetDirectoryName(executable);
-            setup.Shown += (_, _) => setup.AcceptButton.PerformClick();
+            setup.Shown += (_, _) =>
+            {
+                // Mono posts every WinForms continuation to the process's first UI thread, in a test host often another test's ended one.
+                SynchronizationContext.SetSynchronizationContext(new PostTo(setup));
+                setup.AcceptButton.PerformClick();
+            };
             System.Windows.Forms.Application.Run(setup);
         }) { IsBackground = true };
         window.SetApartmentState(ApartmentState.STA);
@@ -224,6 +229,11 @@ public sealed class SetupTests : IDisposable
         using var process = Process.Start(start)!;
         Assert.True(process.WaitForExit(60_000));
         return process.ExitCode;
+    }
+
+    private sealed class PostTo(System.Windows.Forms.Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
     }
 
     /// <summary>Ends the RigRoom started from that path; false when none runs from there within 10 s.</summary>
