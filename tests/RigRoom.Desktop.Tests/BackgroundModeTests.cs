@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using RigRoom.Agent.Services;
 using RigRoom.Core;
 
@@ -125,6 +126,7 @@ public sealed class BackgroundModeTests
         var domain = AppDomain.CreateDomain("RigRoom", null, AppDomain.CurrentDomain.SetupInformation);
         var desktop = (Desktop)domain.CreateInstanceAndUnwrap(typeof(Desktop).Assembly.FullName, typeof(Desktop).FullName);
         desktop.PointAt(port);
+        var runValue = desktop.RunValue;
         var main = new Thread(() => domain.ExecuteAssembly(DesktopExecutable));
         main.SetApartmentState(ApartmentState.STA);
         main.Start();
@@ -144,6 +146,24 @@ public sealed class BackgroundModeTests
                 Assert.True((await SendAsync(socket, client, new CommandRequest("starter-status", RequestId: "status-1"))).Accepted);
             }
 
+            // Each toggle, clicked once as a user does once the window shows the agent's settings, reaches the place its handler writes to.
+            Eventually(() => desktop.Refreshing);
+            bool Setting(string name)
+            {
+                using var settings = JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{agentPort}/api/v1/settings").Result);
+                return settings.RootElement.GetProperty(name).GetBoolean();
+            }
+            var phoneAccess = desktop.Click("_phoneAccess");
+            Eventually(() => Setting("phoneConnectionsEnabled") == phoneAccess);
+            var remotePower = desktop.Click("_remotePower");
+            Eventually(() => Setting("remotePowerEnabled") == remotePower);
+            var runAtStartup = desktop.Click("_runAtStartup");
+            Eventually(() => desktop.RunValue is not null == runAtStartup);
+            Assert.True(desktop.Click("_allowPhoneAccess"));
+            Eventually(() => File.Exists(Path.Combine(directory, "private-lan-access.enabled")));
+            Assert.True(desktop.Click("_phonePower"));
+            Eventually(() => File.Exists(Path.Combine(directory, "phone-power-control.enabled")));
+
             desktop.Quit();
             Assert.True(main.Join(30_000));
             var health = JsonSerializer.Deserialize<AgentHealthHeartbeatService.AgentHealthState>(File.ReadAllText(Path.Combine(directory, AgentHealthHeartbeatService.FileName)), Web)!;
@@ -152,6 +172,7 @@ public sealed class BackgroundModeTests
         finally
         {
             if (main.IsAlive) desktop.Quit();
+            desktop.RunValue = runValue;
             foreach (var starter in ProcessesNaming(DesktopExecutable)) Process.GetProcessById(starter).Kill();
             servers?.Dispose();
             foreach (var variable in environment) Environment.SetEnvironmentVariable(variable.Key, variable.Value);
@@ -306,9 +327,36 @@ internal sealed class Desktop : MarshalByRefObject
         dialog.Invoke(new Action(() => dialog.DialogResult = DialogResult.OK));
     }
 
+    /// <summary>The window has shown the agent's settings and refreshes them from now on.</summary>
+    public bool Refreshing => Field<System.Windows.Forms.Timer>("_refreshTimer").Enabled;
+
+    /// <summary>Clicks the window's check box on the window's thread, as a user does; whether it is checked after.</summary>
+    public bool Click(string name) => (bool)Window.Invoke(new Func<bool>(() =>
+    {
+        var box = Field<CheckBox>(name);
+        typeof(CheckBox).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, new object[] { EventArgs.Empty });
+        return box.Checked;
+    }));
+
+    /// <summary>HKCU Run\RigRoom as the window's registry holds it (Mono's registry caches per domain); null when absent.</summary>
+    public string? RunValue
+    {
+        get
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(StartupRegistration.RunKeyPath);
+            return key?.GetValue(StartupRegistration.ValueName) as string;
+        }
+        set
+        {
+            if (value is null) StartupRegistration.DisableForCurrentUser();
+            else using (var key = Registry.CurrentUser.CreateSubKey(StartupRegistration.RunKeyPath)) key.SetValue(StartupRegistration.ValueName, value);
+        }
+    }
+
     /// <summary>The tray's Quit RigRoom.</summary>
     public void Quit() => Window.Invoke(new Action(() => Item("_trayQuit").PerformClick()));
 
-    private static ToolStripMenuItem Item(string name) =>
-        (ToolStripMenuItem)typeof(Injector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
+    private static ToolStripMenuItem Item(string name) => Field<ToolStripMenuItem>(name);
+
+    private static T Field<T>(string name) => (T)typeof(Injector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
 }

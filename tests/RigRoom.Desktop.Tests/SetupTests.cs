@@ -115,6 +115,16 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void LanguagePrompt_OpensTheWindowInTheChosenLanguage_AndCancelEndsSetup()
+    {
+        Assert.Equal("de", Prompt("Deutsch", "OK"));
+        using var window = new SetupWindow("de");
+        Assert.Equal("Nach Windows-Anmeldung starten", window.Controls.OfType<System.Windows.Forms.CheckBox>().First().Text);
+        Assert.Contains(((System.Windows.Forms.Button)window.AcceptButton).Text, new[] { "Installation starten", "Update starten", "RigRoom reparieren", "Neu installieren" });
+        Assert.Null(Prompt("Deutsch", "Cancel"));
+    }
+
+    [Fact]
     public void ParseRequest_TakesOnlyThisSetupsBuildAndAResultFileInTheUpdatesFolder()
     {
         var updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LORDARIO", _product, "Updates");
@@ -229,6 +239,31 @@ public sealed class SetupTests : IDisposable
         using var process = Process.Start(start)!;
         Assert.True(process.WaitForExit(60_000));
         return process.ExitCode;
+    }
+
+    /// <summary>Shows the language prompt as Main does, picks that language and presses that button; what the prompt returns.</summary>
+    private static string? Prompt(string language, string button)
+    {
+        Dialogs.Capture(() => { }); // a display
+        var answer = "unanswered";
+        var thread = new Thread(() =>
+        {
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                if (System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(form => form.Text == "RigRoom Setup") is not { } prompt) return;
+                timer.Stop();
+                var choice = prompt.Controls.OfType<System.Windows.Forms.ComboBox>().Single();
+                choice.SelectedIndex = choice.Items.IndexOf(language);
+                prompt.Controls.OfType<System.Windows.Forms.Button>().Single(candidate => candidate.Text == button).PerformClick();
+            };
+            timer.Start();
+            answer = LanguagePrompt.SelectLanguage();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(30_000), "The language prompt stayed open.");
+        return answer;
     }
 
     private sealed class PostTo(System.Windows.Forms.Control control) : SynchronizationContext
