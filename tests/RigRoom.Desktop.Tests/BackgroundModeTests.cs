@@ -313,7 +313,7 @@ internal sealed class Desktop : MarshalByRefObject
     public bool Asking => Application.OpenForms.Count > 1;
 
     /// <summary>How many of the window's six groups and the tray's Apply update… can be used.</summary>
-    public int Usable => Window.Controls.Cast<Control>().Select(control => control.Enabled).Append(Item("_trayApply").Enabled).Count(enabled => enabled);
+    public int Usable => Window.Controls.Cast<Control>().Select(control => control.Enabled).Append(Field<ToolStripMenuItem>("_trayApply").Enabled).Count(enabled => enabled);
 
     public void PointAt(int port)
     {
@@ -354,9 +354,7 @@ internal sealed class Desktop : MarshalByRefObject
     }
 
     /// <summary>The tray's Quit RigRoom.</summary>
-    public void Quit() => Window.Invoke(new Action(() => Item("_trayQuit").PerformClick()));
-
-    private static ToolStripMenuItem Item(string name) => Field<ToolStripMenuItem>(name);
+    public void Quit() => Window.Invoke(new Action(() => Field<ToolStripMenuItem>("_trayQuit").PerformClick()));
 
     private static T Field<T>(string name) => (T)typeof(Injector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
 }
