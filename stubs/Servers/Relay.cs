@@ -294,7 +294,7 @@ public sealed class Relay
             }
             catch (OperationCanceledException)
             {
-                socket.Abort();
+                Abort();
                 return;
             }
             try
@@ -303,11 +303,24 @@ public sealed class Relay
             }
             catch (Exception error) when (error is WebSocketException or IOException or OperationCanceledException or ObjectDisposedException)
             {
-                socket.Abort();
+                Abort();
             }
             finally
             {
                 _sending.Release();
+            }
+        }
+
+        // Abort throws ObjectDisposedException when the socket's request has already ended (it is closed then): that
+        // must not end the session of the sender, a phone sending to a device that just went away.
+        private void Abort()
+        {
+            try
+            {
+                socket.Abort();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 
