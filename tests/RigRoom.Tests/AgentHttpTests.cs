@@ -45,6 +45,15 @@ public sealed class AgentHttpTests
             request.Headers.Add(LanClientHeader, "1");
             Assert.Equal(HttpStatusCode.NotFound, (await host.Client.SendAsync(request)).StatusCode);
         }
+
+        // A web page open in this PC's browser may not read the pairing code or send settings.
+        using var fromPage = new HttpRequestMessage(HttpMethod.Options, "/api/v1/settings");
+        fromPage.Headers.Add("Origin", "http://pages.example");
+        fromPage.Headers.Add("Access-Control-Request-Method", "POST");
+        Assert.False((await host.Client.SendAsync(fromPage)).Headers.Contains("Access-Control-Allow-Origin"));
+        using var read = new HttpRequestMessage(HttpMethod.Get, "/api/v1/setup");
+        read.Headers.Add("Origin", "http://pages.example");
+        Assert.False((await host.Client.SendAsync(read)).Headers.Contains("Access-Control-Allow-Origin"));
     }
 
     [Fact]

@@ -27,6 +27,11 @@ public sealed class AgentRuleTests : IDisposable
         Assert.Equal(first.DeviceId, stored.DeviceId);
         Assert.Equal(client.AccessToken, Assert.Single(stored.Clients).AccessToken);
         Assert.False(File.Exists(Path.Combine(_state, "identity.json.tmp")));
+
+        // A file another process holds for a moment is not replaced by a new identity without the phones.
+        using (File.Open(Path.Combine(_state, "identity.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => new AgentIdentityStore(Options()));
+        Assert.Equal(client, Assert.Single(new AgentIdentityStore(Options()).Clients));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using RigRoom.Agent;
 using RigRoom.Agent.Services;
@@ -48,6 +49,27 @@ public class CloudPairingTests
         Assert.Equal(
             JsonSerializer.Serialize(direct with { AccessToken = bundle.AccessToken, EncryptionKey = bundle.EncryptionKey }),
             JsonSerializer.Serialize(bundle));
+    }
+
+    [Fact]
+    public async Task AWssRelayAddressIsReachedOnlyOverTls()
+    {
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        await using var agent = await AgentHost.StartAsync(new Dictionary<string, string?>
+        {
+            ["RIGROOM_RELAY_URL"] = $"wss://127.0.0.1:{((IPEndPoint)relay.LocalEndpoint).Port}",
+        });
+        await agent.PairAsync();
+        // The pairing socket, then the paired phone's session socket (and their retries).
+        for (var connection = 0; connection < 4; connection++)
+        {
+            using var socket = await relay.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            var first = new byte[1];
+            Assert.Equal(1, await socket.GetStream().ReadAsync(first).AsTask().WaitAsync(TimeSpan.FromSeconds(20)));
+            Assert.Equal(0x16, first[0]); // a TLS handshake record, not "GET /ws/..."
+        }
+        relay.Stop();
     }
 
     [Fact]

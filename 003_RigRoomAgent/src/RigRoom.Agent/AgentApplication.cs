@@ -59,7 +59,7 @@ public static class AgentApplication
         builder.Services.AddHostedService(service => service.GetRequiredService<RemoteRelayWorker>());
         builder.Services.AddHostedService<CloudPairingWorker>();
         builder.Services.AddCors(cors => cors.AddDefaultPolicy(policy => policy
-            .AllowAnyOrigin()
+            .WithOrigins($"http://127.0.0.1:{options.Port}", $"http://localhost:{options.Port}")
             .AllowAnyHeader()
             .AllowAnyMethod()));
         builder.Services.AddRateLimiter(limiter => limiter.AddFixedWindowLimiter("pairing", rule =>

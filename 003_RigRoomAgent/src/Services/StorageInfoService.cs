@@ -18,15 +18,18 @@ public sealed class StorageInfoService
             try
             {
                 using var disks = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk WHERE DriveType=3");
-                foreach (ManagementObject disk in disks.Get())
+                using var found = disks.Get();
+                foreach (ManagementObject disk in found)
                 {
                     using (disk)
                     {
                         var driveId = disk["DeviceID"]?.ToString();
                         if (string.IsNullOrWhiteSpace(driveId)) continue;
-                        foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))
+                        using var partitions = disk.GetRelated("Win32_DiskPartition");
+                        foreach (ManagementObject partition in partitions)
                         using (partition)
-                        foreach (ManagementObject physical in partition.GetRelated("Win32_DiskDrive"))
+                        using (var physicals = partition.GetRelated("Win32_DiskDrive"))
+                        foreach (ManagementObject physical in physicals)
                         using (physical)
                         {
                             var model = physical["Model"]?.ToString()?.Trim() ?? "Storage";

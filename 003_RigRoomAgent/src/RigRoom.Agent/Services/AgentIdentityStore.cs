@@ -69,7 +69,7 @@ public sealed class AgentIdentityStore
                 ? null
                 : identity with { Clients = identity.Clients ?? Array.Empty<PairedClient>() };
         }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        catch (JsonException)
         {
             return null;
         }

@@ -170,7 +170,7 @@ public sealed class CloudPairingWorker : BackgroundService
         var baseUri = new Uri(_options.RelayUrl!, UriKind.Absolute);
         var builder = new UriBuilder(baseUri)
         {
-            Scheme = baseUri.Scheme == "https" ? "wss" : "ws",
+            Scheme = baseUri.Scheme is "https" or "wss" ? "wss" : "ws",
             Path = "/ws/pairing",
             Query = $"deviceId={Uri.EscapeDataString(_identity.DeviceId)}&code={Uri.EscapeDataString(PayloadCrypto.Sha256Base64(code))}",
         };

@@ -12,6 +12,7 @@ public sealed class ProcessNetworkService : IDisposable
     private readonly ConcurrentDictionary<int, long> _currentBytes = new();
     private readonly Task? _consumer;
     private TraceEventSession? _session;
+    private bool _disposed;
     private Dictionary<int, double> _lastRates = [];
     private DateTimeOffset _lastRead = DateTimeOffset.UtcNow;
 
@@ -46,7 +47,11 @@ public sealed class ProcessNetworkService : IDisposable
             using var session = new TraceEventSession(
                 $"RigRoom-Network-{Environment.ProcessId}",
                 TraceEventSessionOptions.Create) { StopOnDispose = true };
-            _session = session;
+            lock (_gate)
+            {
+                if (_disposed) return;
+                _session = session;
+            }
             session.Source.Kernel.TcpIpSend += data => Add(data.ProcessID, data.size);
             session.Source.Kernel.TcpIpRecv += data => Add(data.ProcessID, data.size);
             session.Source.Kernel.UdpIpSend += data => Add(data.ProcessID, data.size);
@@ -60,6 +65,7 @@ public sealed class ProcessNetworkService : IDisposable
 
     public void Dispose()
     {
+        lock (_gate) _disposed = true;
         try { _session?.Stop(false); }
         catch (InvalidOperationException) { }
         try { _consumer?.Wait(TimeSpan.FromSeconds(1)); }

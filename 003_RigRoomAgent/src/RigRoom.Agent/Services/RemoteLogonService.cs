@@ -1,5 +1,6 @@
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using RigRoom.Core;
@@ -50,6 +51,12 @@ public sealed class RemoteLogonService : BackgroundService
         {
             using var pipe = new NamedPipeClientStream(".", SignInPipeName, PipeDirection.InOut);
             pipe.Connect(3000);
+            // The sign-in component runs as SYSTEM: a pipe of that name that another process made first gets no password.
+            if (pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) is not SecurityIdentifier owner
+                || !(owner.IsWellKnown(WellKnownSidType.LocalSystemSid) || owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)))
+            {
+                return new CommandResult(false, "The RigRoom sign-in component is not available: the pipe is not owned by Windows.");
+            }
             using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
             using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
             writer.WriteLine(JsonSerializer.Serialize(new { account = _options.WindowsAccount, password }));

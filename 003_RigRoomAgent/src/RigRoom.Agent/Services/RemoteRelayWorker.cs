@@ -234,7 +234,7 @@ public sealed class RemoteRelayWorker : BackgroundService
         var baseUri = new Uri(_options.RelayUrl, UriKind.Absolute);
         var builder = new UriBuilder(baseUri)
         {
-            Scheme = baseUri.Scheme == "https" ? "wss" : "ws",
+            Scheme = baseUri.Scheme is "https" or "wss" ? "wss" : "ws",
             Path = "/ws/device",
             Query = $"deviceId={Uri.EscapeDataString(_identity.DeviceId)}&proof={Uri.EscapeDataString(PayloadCrypto.Sha256Base64(client.AccessToken))}",
         };

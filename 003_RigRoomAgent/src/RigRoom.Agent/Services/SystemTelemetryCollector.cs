@@ -302,8 +302,9 @@ public sealed class SystemTelemetryCollector
                 return _wakeState = (null, "unknown");
             }
 
-            var wakeArmed = output.Contains(network.Description, StringComparison.OrdinalIgnoreCase)
-                || output.Contains(network.Name, StringComparison.OrdinalIgnoreCase);
+            var armedDevices = output.Split('\n', StringSplitOptions.TrimEntries);
+            var wakeArmed = armedDevices.Contains(network.Description, StringComparer.OrdinalIgnoreCase)
+                || armedDevices.Contains(network.Name, StringComparer.OrdinalIgnoreCase);
             var registry = ReadWakeRegistry(network.Id);
             if (IsFastStartupEnabled())
             {

@@ -89,7 +89,7 @@ public sealed class FileTransferService
                 session.NextIndex++;
                 return new FileTransferResult(request.TransferId, true, "receiving", session.BytesReceived, "파일을 받는 중입니다.");
             }
-            catch (Exception exception) when (exception is IOException or FormatException or UnauthorizedAccessException)
+            catch (Exception exception) when (exception is IOException or FormatException or UnauthorizedAccessException or ObjectDisposedException)
             {
                 return Fail(key, request.TransferId, session, "write-failed", $"파일을 저장하지 못했습니다: {exception.Message}");
             }

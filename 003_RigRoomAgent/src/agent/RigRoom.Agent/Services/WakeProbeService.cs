@@ -31,9 +31,10 @@ public sealed class WakeProbeService : IHostedService, IDisposable
         _stopping = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         foreach (var port in new[] { 9, 7 })
         {
+            UdpClient? listener = null;
             try
             {
-                var listener = new UdpClient(AddressFamily.InterNetwork);
+                listener = new UdpClient(AddressFamily.InterNetwork);
                 listener.Client.ExclusiveAddressUse = false;
                 listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Client.Bind(new IPEndPoint(IPAddress.Any, port));
@@ -42,6 +43,7 @@ public sealed class WakeProbeService : IHostedService, IDisposable
             }
             catch (SocketException exception)
             {
+                listener?.Dispose();
                 _logger.LogWarning("WOL probe listener could not bind UDP {Port}: {Message}", port, exception.Message);
             }
         }
