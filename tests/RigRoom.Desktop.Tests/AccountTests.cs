@@ -50,7 +50,7 @@ public sealed class AccountTests : IDisposable
         Assert.Equal("Tester", account!.Nickname);
         Assert.False(account.Premium);
         Assert.Equal(2, polls);
-        Assert.Contains("POST /api/account/device/start {\"provider\":\"google\",\"intent\":\"login\"}", _requests);
+        Assert.Contains("POST /api/account/device/start {\"provider\":\"google\",\"intent\":\"login\",\"nickname\":null}", _requests);
         Assert.Contains("POST /api/account/device/status {\"code\":\"BCDF-GHJK\",\"secret\":\"s3cret\"}", _requests);
         Assert.Equal("token-1", LordarioSecureTokenStore.Load(_tokenPath));
         Assert.True(await LordarioAccountService.RefreshAsync());
@@ -60,6 +60,10 @@ public sealed class AccountTests : IDisposable
         Assert.False(await LordarioAccountService.RefreshAsync());
         Assert.Null(LordarioAccountService.Current);
         Assert.False(File.Exists(_tokenPath));
+
+        // Signing up sends the nickname the person entered (this server refuses it).
+        await Assert.ThrowsAsync<InvalidOperationException>(() => LordarioAccountService.SignInAsync("google", true, "Rigger"));
+        Assert.Contains("POST /api/account/device/start {\"provider\":\"google\",\"intent\":\"signup\",\"nickname\":\"Rigger\"}", _requests);
     }
 
     [Theory]

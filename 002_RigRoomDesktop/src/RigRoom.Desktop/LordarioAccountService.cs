@@ -46,7 +46,7 @@ internal static class LordarioAccountService
     {
         if (provider is not ("google" or "naver" or "kakao")) throw new ArgumentOutOfRangeException(nameof(provider));
         status?.Invoke(DesktopLocalization.Text("브라우저 로그인을 준비하는 중…", "Preparing browser sign-in…", "正在准备浏览器登录…", "ブラウザーでのログインを準備中…"));
-        using var start = await Http.PostAsync($"{Origin}/api/account/device/start", Json(new { provider, intent = signUp ? "signup" : "login" }), cancellationToken);
+        using var start = await Http.PostAsync($"{Origin}/api/account/device/start", Json(new { provider, intent = signUp ? "signup" : "login", nickname }), cancellationToken);
         using var startJson = JsonDocument.Parse(await start.Content.ReadAsStringAsync(cancellationToken));
         if (!start.IsSuccessStatusCode)
             throw new InvalidOperationException(AccountError(startJson.RootElement, DesktopLocalization.Text("로그인을 시작하지 못했습니다.", "Could not start sign-in.", "无法开始登录。", "ログインを開始できませんでした。")));
@@ -58,6 +58,8 @@ internal static class LordarioAccountService
         {
             await Task.Delay(TimeSpan.FromSeconds(2.5), cancellationToken);
             using var check = await Http.PostAsync($"{Origin}/api/account/device/status", Json(new { code, secret }), cancellationToken);
+            // A gateway's error page between polls is not the server's answer: keep polling.
+            if (!check.IsSuccessStatusCode && check.StatusCode != HttpStatusCode.NotFound && check.Content.Headers.ContentType?.MediaType != "application/json") continue;
             using var checkJson = JsonDocument.Parse(await check.Content.ReadAsStringAsync(cancellationToken));
             if (check.StatusCode == HttpStatusCode.NotFound)
                 throw new TimeoutException(DesktopLocalization.Text("연결 시간이 만료되었습니다.", "The connection expired.", "连接已过期。", "接続の有効期限が切れました。"));

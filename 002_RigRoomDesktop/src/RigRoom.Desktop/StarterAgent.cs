@@ -279,12 +279,19 @@ internal static class StarterAgent
             return new CommandResult(true, "RigRoom이 이미 실행 중입니다.", JsonSerializer.Serialize(status, JsonOptions));
         }
 
-        Process.Start(new ProcessStartInfo
+        try
         {
-            FileName = target,
-            WorkingDirectory = Path.GetDirectoryName(target),
-            UseShellExecute = true
-        });
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = target,
+                WorkingDirectory = Path.GetDirectoryName(target),
+                UseShellExecute = true
+            });
+        }
+        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            return new CommandResult(false, "RigRoom 프로그램을 켜지 못했습니다: " + exception.Message, JsonSerializer.Serialize(status, JsonOptions));
+        }
         return new CommandResult(true, "RigRoom 프로그램을 켰습니다.", JsonSerializer.Serialize(status, JsonOptions));
     }
 
@@ -415,7 +422,7 @@ internal static class StarterAgent
         var baseUri = new Uri(Environment.GetEnvironmentVariable("RIGROOM_RELAY_URL") ?? Agent.AgentOptions.ProductionRelayUrl, UriKind.Absolute);
         var builder = new UriBuilder(baseUri)
         {
-            Scheme = baseUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
+            Scheme = baseUri.Scheme is "https" or "wss" ? "wss" : "ws",
             Path = "/ws/device",
             Query = $"deviceId={Uri.EscapeDataString(deviceId)}&proof={Uri.EscapeDataString(PayloadCrypto.Sha256Base64(client.AccessToken))}&channel=starter"
         };

@@ -229,7 +229,7 @@ internal static class ApplicationUpdater
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, checkTimeout.Token);
             response.EnsureSuccessStatusCode();
             using var manifestStream = await response.Content.ReadAsStreamAsync();
-            using var manifest = await JsonDocument.ParseAsync(manifestStream);
+            using var manifest = await JsonDocument.ParseAsync(manifestStream, cancellationToken: checkTimeout.Token);
             var release = ParseOnlineRelease(manifest.RootElement);
             if (release is null) return new OnlineUpdateAttempt(OnlineUpdateState.Current);
             if (!IsMandatoryBuild(release.Build, CurrentBuild)) return new OnlineUpdateAttempt(OnlineUpdateState.Current);
