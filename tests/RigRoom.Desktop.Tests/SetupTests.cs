@@ -30,7 +30,7 @@ public sealed class SetupTests : IDisposable
         var target = Path.Combine(_root, "extracted");
         Assert.Equal(0, RunSetup("--extract-test", target));
         // Exactly the desktop's output folder, which holds no library that Costura embeds in RigRoom.exe.
-        var desktop = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "RigRoom.Desktop.Tests"), "002_RigRoomDesktop");
+        var desktop = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "RigRoom.Desktop.Tests"), Path.Combine("src", "RigRoom.Desktop"));
         Assert.Equal(Directory.GetFiles(desktop).Select(Path.GetFileName).OrderBy(name => name), Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name));
         foreach (var file in Directory.GetFiles(desktop)) Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(target, Path.GetFileName(file))));
         Assert.False(File.Exists(Path.Combine(target, "System.Text.Json.dll")));

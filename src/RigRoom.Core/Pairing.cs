@@ -1,4 +1,4 @@
-namespace RigRoom.Agent.Services;
+namespace RigRoom.Core;
 
 public sealed record PairedClient(string Name, string AccessToken, string EncryptionKey, DateTimeOffset PairedAt);
 
