@@ -504,8 +504,8 @@ internal static class ApplicationUpdater
         {
             var candidate = ParseFileVersion(FileVersionInfo.GetVersionInfo(candidatePath).FileVersion) ??
                 throw new InvalidOperationException(T("설치 파일의 빌드 번호를 확인할 수 없습니다.", "The installer build number could not be determined.", "无法确定安装程序的内部版本号。", "インストーラーのビルド番号を確認できませんでした。"));
-            var currentBuild = ParseFileVersion(FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).FileVersion) ?? new Version(0, 0);
-            if (candidate <= currentBuild)
+            var currentVersion = ParseFileVersion(FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).FileVersion) ?? new Version(0, 0);
+            if (candidate <= currentVersion)
                 throw new InvalidOperationException(T("선택한 설치 파일은 현재 설치된 빌드보다 새 버전이 아닙니다. 공식 사이트에서 최신 설치 파일을 다시 받아주세요.", "The selected installer is not newer than the installed build. Download the latest installer again from the official site.", "所选安装程序并不比当前安装的版本更新。请从官方网站重新下载最新安装程序。", "選択したインストーラーは現在のビルドより新しくありません。公式サイトから最新のインストーラーを再度ダウンロードしてください。"));
             Process.Start(new ProcessStartInfo
             {
@@ -544,9 +544,9 @@ internal static class ApplicationUpdater
 
     private static bool FilesMatch(string left, string right)
     {
-        using var a = File.OpenRead(left);
-        using var b = File.OpenRead(right);
-        return SHA256.HashData(a).SequenceEqual(SHA256.HashData(b));
+        using var leftStream = File.OpenRead(left);
+        using var rightStream = File.OpenRead(right);
+        return SHA256.HashData(leftStream).SequenceEqual(SHA256.HashData(rightStream));
     }
 
     private static void PersistStableInstallation(string target)

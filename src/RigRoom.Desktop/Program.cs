@@ -32,7 +32,7 @@ internal static class Program
         }
 
         ApplicationConfiguration.Initialize();
-        Application.Run(new Injector(args));
+        Application.Run(new MainWindow(args));
     }
 
     static string? GetUpdateResultPath(string[] args)

@@ -40,7 +40,7 @@ internal static class StarterAgent
             return;
         }
 
-        var stateDirectory = Injector.StateDirectory;
+        var stateDirectory = MainWindow.StateDirectory;
         Process.Start(new ProcessStartInfo
         {
             FileName = processPath,
@@ -87,7 +87,7 @@ internal static class StarterAgent
     private static async Task RunAsync(string stateDirectory, string target, CancellationToken cancellationToken)
     {
         var sessions = new Dictionary<string, Task>(StringComparer.Ordinal);
-        var lastRecoveryPoll = DateTimeOffset.MinValue;
+        var lastRecoveryLaunch = DateTimeOffset.MinValue;
         using var recoveryPulse = new PeriodicTimer(TimeSpan.FromSeconds(2));
         do
         {
@@ -105,10 +105,10 @@ internal static class StarterAgent
                 }
             }
 
-            if (DateTimeOffset.UtcNow - lastRecoveryPoll >= TimeSpan.FromSeconds(30) &&
+            if (DateTimeOffset.UtcNow - lastRecoveryLaunch >= TimeSpan.FromSeconds(30) &&
                 ShouldRecoverMainProgram(stateDirectory, target))
             {
-                lastRecoveryPoll = DateTimeOffset.UtcNow;
+                lastRecoveryLaunch = DateTimeOffset.UtcNow;
                 StartRecoveredMain(target, stateDirectory);
             }
         }
@@ -124,7 +124,7 @@ internal static class StarterAgent
 
         try
         {
-            var healthPath = Path.Combine(stateDirectory, "agent-health.json");
+            var healthPath = Path.Combine(stateDirectory, AgentHealthHeartbeatService.FileName);
             if (!File.Exists(healthPath))
             {
                 return false;

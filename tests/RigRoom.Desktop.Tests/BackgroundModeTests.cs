@@ -307,7 +307,7 @@ public sealed class BackgroundModeTests
 /// <summary>Runs in RigRoom.exe's own application domain: points it at the stand-ins and looks at and presses its window.</summary>
 internal sealed class Desktop : MarshalByRefObject
 {
-    private static Form Window => Application.OpenForms.OfType<Injector>().First();
+    private static Form Window => Application.OpenForms.OfType<MainWindow>().First();
 
     /// <summary>A dialog of the update check is open over the window.</summary>
     public bool Asking => Application.OpenForms.Count > 1;
@@ -356,5 +356,5 @@ internal sealed class Desktop : MarshalByRefObject
     /// <summary>The tray's Quit RigRoom.</summary>
     public void Quit() => Window.Invoke(new Action(() => Field<ToolStripMenuItem>("_trayQuit").PerformClick()));
 
-    private static T Field<T>(string name) => (T)typeof(Injector).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
+    private static T Field<T>(string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window);
 }

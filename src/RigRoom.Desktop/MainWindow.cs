@@ -11,7 +11,7 @@ namespace RigRoom.Desktop;
 /// The main window: the pairing details of the local agent (started beside RigRoom.exe when none answers), its
 /// settings, the firewall and power choices, language, account and updates. Closing it hides it to the tray.
 /// </summary>
-internal sealed class Injector : Form
+internal sealed class MainWindow : Form
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static readonly HttpClient AgentHttp = new() { Timeout = TimeSpan.FromSeconds(5) };
@@ -79,7 +79,7 @@ internal sealed class Injector : Form
     private readonly ToolStripMenuItem _trayApply = new();
     private readonly ToolStripMenuItem _trayQuit = new();
 
-    public Injector(string[] args)
+    public MainWindow(string[] args)
     {
         _args = args;
         DesktopLocalization.Initialize(StateDirectory);
