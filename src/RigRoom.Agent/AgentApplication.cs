@@ -204,7 +204,7 @@ public static class AgentApplication
     private static string BuildSetupPage(string deviceId, string deviceName, string code, DateTimeOffset expiresAt, string directUrl, bool powerCommandsEnabled)
     {
         var safeDeviceName = WebUtility.HtmlEncode(deviceName);
-        var shortDeviceId = WebUtility.HtmlEncode(deviceId);
+        var safeDeviceId = WebUtility.HtmlEncode(deviceId);
         var safeUrl = WebUtility.HtmlEncode(directUrl);
         var codeSpacedHead = code[..4];
         var codeSpacedTail = code[4..];
@@ -222,7 +222,7 @@ public static class AgentApplication
         .info{border-top:1px solid #d2d4d3}.row{display:grid;grid-template-columns:128px minmax(0,1fr);gap:16px;align-items:center;min-height:58px;border-bottom:1px solid #e0e1df}.row span{color:#667078;font-size:12px}.row strong{font:500 14px Consolas,monospace;overflow-wrap:anywhere}.row .code{font-size:29px;letter-spacing:.1em;color:#233f5f}
         .meta{margin-top:14px;color:#667078;font-size:11px;line-height:1.55}.status{color:#33774f}.note{padding-top:19px;border-top:1px solid #d2d4d3;color:#667078;font-size:12px;line-height:1.7}
         @media(max-width:590px){.top{height:54px;padding:0 16px}main{padding:28px 16px 40px}.heading{align-items:start;flex-direction:column;gap:9px}.body{grid-template-columns:1fr;gap:25px}.qr{width:200px;height:200px}.row{grid-template-columns:105px 1fr}.row .code{font-size:26px} }
-        </style></head><body><header class="top">RigRoom</header><main><div class="heading"><div><span class="eyebrow">이 PC 등록하기</span><h1>{{safeDeviceName}}</h1></div><span class="device">{{shortDeviceId}}</span></div>
+        </style></head><body><header class="top">RigRoom</header><main><div class="heading"><div><span class="eyebrow">이 PC 등록하기</span><h1>{{safeDeviceName}}</h1></div><span class="device">{{safeDeviceId}}</span></div>
         <section class="body"><div class="qr"><img src="/setup/qr?v={{expiresAt.ToUnixTimeSeconds()}}" alt="페어링 QR 코드"></div><div><div class="info">
         <div class="row"><span>페어링 코드</span><strong class="code">{{codeDisplay}}</strong></div><div class="row"><span>PC 주소</span><strong>{{safeUrl}}</strong></div><div class="row"><span>만료 시간</span><strong>{{expiresTime}}</strong></div></div>
         <div class="meta">이 코드는 한 번만 사용할 수 있습니다. · <span class="status">{{powerStatus}}</span></div></div></section>

@@ -1,4 +1,4 @@
-namespace RigRoom.Core;
+namespace RigRoom.Agent.Services;
 
 public sealed record PairedClient(string Name, string AccessToken, string EncryptionKey, DateTimeOffset PairedAt);
 

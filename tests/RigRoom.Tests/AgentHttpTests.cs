@@ -9,7 +9,7 @@ using RigRoom.Core;
 
 namespace RigRoom.Tests;
 
-// The agent's HTTP jobs (issue 4), each through AgentApplication.Build as Program runs it. Run inside `unshare -n`.
+// The agent's HTTP endpoints, each through AgentApplication.Build as Program runs it. Run inside `unshare -n`.
 public sealed class AgentHttpTests
 {
     private const string LanClientHeader = "X-Test-Lan-Client";

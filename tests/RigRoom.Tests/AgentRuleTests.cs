@@ -5,7 +5,7 @@ using RigRoom.Core;
 
 namespace RigRoom.Tests;
 
-// The rules the agent's HTTP jobs rest on: identity store, pairing code, power schedule store.
+// The rules the agent's HTTP endpoints rest on: identity store, pairing code, power schedule store.
 public sealed class AgentRuleTests : IDisposable
 {
     private readonly string _state = Path.Combine(Path.GetTempPath(), "rigroom-rules-" + Guid.NewGuid().ToString("N"));

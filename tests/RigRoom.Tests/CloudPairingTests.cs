@@ -8,7 +8,7 @@ using RigRoom.Core;
 
 namespace RigRoom.Tests;
 
-// Job 6 (CloudPairingWorker) and job 7 (phone connections off) through a loopback relay.
+// Pairing through the relay (CloudPairingWorker) and turning phone connections off, through a loopback relay.
 public class CloudPairingTests
 {
     [Fact]

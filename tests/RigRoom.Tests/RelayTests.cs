@@ -33,7 +33,7 @@ public sealed class RelayFixture : IAsyncLifetime
     }
 }
 
-// Jobs 1-5 of the relay session through RemoteRelayWorker, the phone played through a loopback relay.
+// The relay session through RemoteRelayWorker, the phone played through a loopback relay.
 public class RelayTests(RelayFixture fixture) : IClassFixture<RelayFixture>
 {
     [Fact]

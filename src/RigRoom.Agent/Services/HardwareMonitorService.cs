@@ -48,9 +48,9 @@ public sealed class HardwareMonitorService : IDisposable
                 }
 
                 var allHardware = Flatten(_computer.Hardware).ToArray();
-                var cpuDevice = allHardware.Where(hardware => hardware.HardwareType == HardwareType.Cpu)
+                var cpuSensors = allHardware.Where(hardware => hardware.HardwareType == HardwareType.Cpu)
                     .SelectMany(hardware => hardware.Sensors);
-                var cpuTemp = cpuDevice.Where(sensor => sensor.SensorType == SensorType.Temperature && sensor.Value.HasValue && (sensor.Name.Contains("Package", StringComparison.OrdinalIgnoreCase) || sensor.Name.Contains("Tctl", StringComparison.OrdinalIgnoreCase) || sensor.Name.Contains("Tdie", StringComparison.OrdinalIgnoreCase)))
+                var cpuTemp = cpuSensors.Where(sensor => sensor.SensorType == SensorType.Temperature && sensor.Value.HasValue && (sensor.Name.Contains("Package", StringComparison.OrdinalIgnoreCase) || sensor.Name.Contains("Tctl", StringComparison.OrdinalIgnoreCase) || sensor.Name.Contains("Tdie", StringComparison.OrdinalIgnoreCase)))
                     .OrderByDescending(sensor => sensor.Name.Contains("Package", StringComparison.OrdinalIgnoreCase))
                     .FirstOrDefault();
                 cpuTemp ??= allHardware.Where(hardware => hardware.HardwareType == HardwareType.Motherboard || hardware.HardwareType == HardwareType.SuperIO)
