@@ -146,13 +146,13 @@ internal static class DesktopMachineLocalization
                 english, pattern, RegexOptions.CultureInvariant);
             if (match.Success && match.Groups.Count == placeholders.Count + 1)
             {
-                string values = entry.Value[index];
+                string translated = entry.Value[index];
                 for (int g = 1; g < match.Groups.Count; g++)
                 {
-                    values = values.Replace(placeholders[g - 1].Value, match.Groups[g].Value, StringComparison.Ordinal);
+                    translated = translated.Replace(placeholders[g - 1].Value, match.Groups[g].Value, StringComparison.Ordinal);
                 }
 
-                return values;
+                return translated;
             }
         }
 

@@ -69,7 +69,7 @@ internal static class LordarioAccountService
                     throw new InvalidOperationException(AccountError(checkJson.RootElement, DesktopLocalization.Text("로그인을 완료하지 못했습니다.", "Could not complete sign-in.", "无法完成登录。", "ログインを完了できませんでした。")));
                 continue;
             }
-            if (checkJson.RootElement.TryGetProperty("status", out var pending) && pending.GetString() == "approved")
+            if (checkJson.RootElement.TryGetProperty("status", out var signInStatus) && signInStatus.GetString() == "approved")
             {
                 _token = checkJson.RootElement.GetProperty("token").GetString();
                 Current = ReadAccount(checkJson.RootElement.GetProperty("account"));

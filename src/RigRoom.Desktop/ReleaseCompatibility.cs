@@ -12,10 +12,10 @@ internal static class ReleaseCompatibility
             return true;
         }
 
-        return ReadLine(first!) is { } left && ReadLine(second!) is { } right && left == right;
+        return ReadMajorMinor(first!) is { } left && ReadMajorMinor(second!) is { } right && left == right;
     }
 
-    private static (int Major, int Minor)? ReadLine(string version)
+    private static (int Major, int Minor)? ReadMajorMinor(string version)
     {
         var parts = version.Trim().TrimStart('v', 'V').Split('+', '-')[0].Split('.');
         var minor = 0;
