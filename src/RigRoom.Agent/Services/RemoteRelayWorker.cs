@@ -128,8 +128,8 @@ public sealed class RemoteRelayWorker : BackgroundService
                         subscriberCount = Math.Max(0, count);
                         if (subscriberCount > 0)
                         {
-                            var placeholder = _telemetry.Current ?? _telemetry.CollectNow();
-                            await SendAsync(socket, PayloadCrypto.Encrypt("telemetry", placeholder, client.EncryptionKey), cancellationToken);
+                            var snapshot = _telemetry.Current ?? _telemetry.CollectNow();
+                            await SendAsync(socket, PayloadCrypto.Encrypt("telemetry", snapshot, client.EncryptionKey), cancellationToken);
                         }
                     }
                     else if (incoming.Envelope is { } envelope
@@ -279,7 +279,6 @@ public sealed class RemoteRelayWorker : BackgroundService
             return new RelayIncoming(null, count.GetInt32());
         }
 
-        var deserialized = JsonSerializer.Deserialize<RemoteEnvelope>(document.RootElement.GetRawText(), JsonOptions);
-        return new RelayIncoming(deserialized, null);
+        return new RelayIncoming(JsonSerializer.Deserialize<RemoteEnvelope>(document.RootElement.GetRawText(), JsonOptions), null);
     }
 }

@@ -13,8 +13,8 @@ public sealed class StorageInfoService
         lock (_gate)
         {
             if (DateTimeOffset.UtcNow - _cachedAt < TimeSpan.FromMinutes(10)) return _cache;
-            var values = new Dictionary<string, StorageDescriptor>(StringComparer.OrdinalIgnoreCase);
-            if (!OperatingSystem.IsWindows()) return values;
+            var descriptors = new Dictionary<string, StorageDescriptor>(StringComparer.OrdinalIgnoreCase);
+            if (!OperatingSystem.IsWindows()) return descriptors;
             try
             {
                 using var disks = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk WHERE DriveType=3");
@@ -33,15 +33,15 @@ public sealed class StorageInfoService
                         using (physical)
                         {
                             var model = physical["Model"]?.ToString()?.Trim() ?? "Storage";
-                            var type = DetectMediaType(model, physical["MediaType"]?.ToString());
-                            values[driveId] = new StorageDescriptor(model, type);
+                            var mediaType = DetectMediaType(model, physical["MediaType"]?.ToString());
+                            descriptors[driveId] = new StorageDescriptor(model, mediaType);
                             break;
                         }
                     }
                 }
             }
             catch (ManagementException) { }
-            _cache = values;
+            _cache = descriptors;
             _cachedAt = DateTimeOffset.UtcNow;
             return _cache;
         }

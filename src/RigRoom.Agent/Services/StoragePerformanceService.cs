@@ -15,8 +15,8 @@ public sealed class StoragePerformanceService
         lock (_gate)
         {
             if (DateTimeOffset.UtcNow - _updatedAt < TimeSpan.FromSeconds(2)) return _cache;
-            var values = new Dictionary<string, StorageRate>(StringComparer.OrdinalIgnoreCase);
-            if (!OperatingSystem.IsWindows()) return values;
+            var rates = new Dictionary<string, StorageRate>(StringComparer.OrdinalIgnoreCase);
+            if (!OperatingSystem.IsWindows()) return rates;
             try
             {
                 using var searcher = new ManagementObjectSearcher("SELECT Name,DiskReadBytesPersec,DiskWriteBytesPersec FROM Win32_PerfFormattedData_PerfDisk_LogicalDisk");
@@ -26,13 +26,13 @@ public sealed class StoragePerformanceService
                 {
                     var name = item["Name"]?.ToString();
                     if (string.IsNullOrWhiteSpace(name) || name == "_Total") continue;
-                    values[name] = new StorageRate(
+                    rates[name] = new StorageRate(
                         ToDouble(item["DiskReadBytesPersec"]),
                         ToDouble(item["DiskWriteBytesPersec"]));
                 }
             }
             catch (ManagementException) { }
-            _cache = values;
+            _cache = rates;
             _updatedAt = DateTimeOffset.UtcNow;
             return _cache;
         }

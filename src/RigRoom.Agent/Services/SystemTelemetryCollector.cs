@@ -168,16 +168,16 @@ public sealed class SystemTelemetryCollector
         _previousIdle = idle;
         _previousKernel = kernel;
         _previousUser = user;
-        var value = deltaTotal == 0 ? 0.0 : 100.0 * (deltaTotal - deltaIdle) / deltaTotal;
-        var system = _systemInfo.Cpu;
+        var usagePercent = deltaTotal == 0 ? 0.0 : 100.0 * (deltaTotal - deltaIdle) / deltaTotal;
+        var cpuInfo = _systemInfo.Cpu;
         return new(
-            Math.Clamp(Math.Round(value, 1), 0, 100),
+            Math.Clamp(Math.Round(usagePercent, 1), 0, 100),
             hardware.CpuTemperature,
-            system.Name,
-            system.CoreCount,
-            system.LogicalProcessorCount,
-            system.MaxClockMegahertz,
-            system.CurrentClockMegahertz,
+            cpuInfo.Name,
+            cpuInfo.CoreCount,
+            cpuInfo.LogicalProcessorCount,
+            cpuInfo.MaxClockMegahertz,
+            cpuInfo.CurrentClockMegahertz,
             hardware.CpuCoreUsage,
             hardware.CpuTemperatureSource);
     }
@@ -241,7 +241,7 @@ public sealed class SystemTelemetryCollector
         _previousNetworkSent = sent;
         _previousNetworkTimestamp = timestamp;
         var physicalAddress = network?.GetPhysicalAddress().GetAddressBytes();
-        var backupMacAddresses = _addresses.GetWakeMacAddresses();
+        var wakeMacAddresses = _addresses.GetWakeMacAddresses();
         var (nativeWakeOnLan, nativeWakeReason) = ReadWakeOnLanState(network);
         var router = _routerDiscovery.Current;
         return new NetworkMetric(
@@ -263,7 +263,7 @@ public sealed class SystemTelemetryCollector
             router.Model,
             router.PublicWakeAddress,
             router.SupportsNativeWake,
-            backupMacAddresses);
+            wakeMacAddresses);
     }
 
     private (bool? Supported, string? Reason) ReadWakeOnLanState(System.Net.NetworkInformation.NetworkInterface? network)
@@ -408,7 +408,7 @@ public sealed class SystemTelemetryCollector
     }
     private IReadOnlyList<ProcessMetric> ReadTopProcesses()
     {
-        var values = new List<(int Id, string Name, long Memory, bool CanTerminate, double CpuPercent, string? Path, string? Title, bool Registered, long RuntimeSeconds)>();
+        var samples = new List<(int Id, string Name, long Memory, bool CanTerminate, double CpuPercent, string? Path, string? Title, bool Registered, long RuntimeSeconds)>();
         var observedIds = new HashSet<int>();
         var timestamp = Stopwatch.GetTimestamp();
         using var current = Process.GetCurrentProcess();
@@ -435,7 +435,7 @@ public sealed class SystemTelemetryCollector
                     observedIds.Add(process.Id);
                     var runtime = 0L;
                     try { runtime = Math.Max(0L, (long)(DateTime.Now - process.StartTime).TotalSeconds); } catch { }
-                    values.Add((
+                    samples.Add((
                         process.Id,
                         process.ProcessName,
                         process.WorkingSet64,
@@ -460,7 +460,7 @@ public sealed class SystemTelemetryCollector
 
         var gpu = _processGpu.Read(observedIds);
         var network = _processNetwork.Read();
-        return values
+        return samples
             .Select(item => new ProcessMetric(
                 item.Id,
                 item.Name,
